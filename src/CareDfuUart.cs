@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using SysMods;
+using static RunWatch.SysMods;
 using System.Timers;
 
 namespace RunWatch

@@ -5,7 +5,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using RunWatch.Extension.Ext;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 namespace RunWatch

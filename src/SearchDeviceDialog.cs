@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace RunWatch
+{
+    public class SearchDeviceDialog : Form
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System.Windows.Forms;
+
+namespace RunWatch
+{
+    public class WebLoginForm : Form
+    {
+        public string UID;
+        public string Token;
+    }
+}

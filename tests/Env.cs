@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RunWatch.Tests
+{
+    /// <summary>
+    /// Every test runs in one fresh working folder, where the program's c:\Temp\MelreZo\ files
+    /// land, and drives the program's own forms the way a user would: it waits for a window to
+    /// open and answers it.
+    /// </summary>
+    public static class Env
+    {
+        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "runwatch-tests-" + Guid.NewGuid().ToString("N"));
+        public static string Sysinfo { get { return Path.Combine(Dir, @"c:\Temp\MelreZo\system.ini"); } }
+
+        static Env()
+        {
+            Directory.CreateDirectory(Dir);
+            Environment.CurrentDirectory = Dir;
+        }
+
+        public static void Init()
+        {
+        }
+
+        /// <summary>
+        /// Runs the steps in order from a UI timer, so that they also run inside the modal
+        /// dialogs the program opens: each step acts once its condition holds.
+        /// </summary>
+        public static void Run(int seconds, params (Func<bool> ready, Action act)[] steps)
+        {
+            int next = 0;
+            int done = 0;
+            Exception failure = null;
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            timer.Interval = 50;
+            timer.Tick += (sender, e) =>
+            {
+                if (DateTime.Now > end && failure == null)
+                {
+                    // A step that never comes leaves the program in its modal dialogs: closing
+                    // them lets this test end.
+                    failure = new TimeoutException("timed out before step " + next + ", open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f => f.GetType().Name + " [" + Text(f) + "]")));
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    {
+                        form.Close();
+                    }
+                }
+                if (next < steps.Length && failure == null && steps[next].ready())
+                {
+                    // The act runs from a timer of its own: an act that opens a modal dialog
+                    // must leave this timer free to answer it.
+                    Action act = steps[next++].act;
+                    System.Windows.Forms.Timer once = new System.Windows.Forms.Timer();
+                    once.Interval = 1;
+                    once.Tick += (s, a) =>
+                    {
+                        once.Stop();
+                        try
+                        {
+                            act();
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                        }
+                        done++;
+                    };
+                    once.Start();
+                }
+            };
+            timer.Start();
+            while (done < steps.Length && failure == null && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            timer.Stop();
+            if (failure != null)
+            {
+                throw failure;
+            }
+            Assert.True(done == steps.Length, "timed out before step " + next);
+        }
+
+        public static T Open<T>(Func<T, bool> where = null) where T : Form
+        {
+            return Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (where == null || where(f)));
+        }
+
+        /// <summary>
+        /// The open message box whose text holds part, or null.
+        /// </summary>
+        public static Form MessageBox(string part = "")
+        {
+            return Open<Form>(f => f.GetType().Name.Contains("MessageBox") && Text(f).Contains(part));
+        }
+
+        public static string Text(Form form)
+        {
+            FieldInfo message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            return string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Concat(new[] { form.Text, message == null ? "" : (string)message.GetValue(form) }));
+        }
+
+        public static void Click(Form form, string buttonText)
+        {
+            Button button = form.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == buttonText);
+            button.PerformClick();
+        }
+    }
+}
