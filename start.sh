@@ -1,9 +1,21 @@
 #!/usr/bin/env bash
 # Builds the program and starts it in run/, its working folder (where the c:\Temp\MelreZo\...
-# files of the code land, see README), with the stand-ins from stubs/ that it needs.
+# files of the code land, see README), with the stand-ins from stubs/ that it needs: the vendor's
+# server on 127.0.0.1:$PORT (accounts in run/accounts.txt, firmware files in run/firmware/,
+# update zips in run/updates/), pointed at by run/c:\Temp\MelreZo\engineer.ini, and the outside
+# updater run/AutoUpdate.exe. Extra lines for engineer.ini (such as "[setting]" and
+# "loginCheck=false") can be given in ENGINEER_INI.
 set -e
 cd "$(dirname "$0")"
+PORT=${PORT:-8080}
 dotnet build src -c Release -o build -nologo -v q
-mkdir -p run
+mkdir -p run/firmware run/updates
 cd run
-exec mono ../build/MelreZo.exe
+mcs -nologo -out:AutoUpdate.exe ../stubs/AutoUpdate.cs
+[ -f accounts.txt ] || echo "runner@example.com secret 1001 Example Runner" > accounts.txt
+printf '[server]\r\nevraVexServer=http://127.0.0.1:%s\r\nrunServer=http://127.0.0.1:%s\r\nwsfmsServer=http://127.0.0.1:%s\r\n%s\r\n' \
+    "$PORT" "$PORT" "$PORT" "$ENGINEER_INI" > 'c:\Temp\MelreZo\engineer.ini'
+python3 ../stubs/server.py "$PORT" --accounts accounts.txt --fwdir firmware --updates updates ${SERVER_ARGS} &
+server=$!
+trap 'kill $server' EXIT
+mono ../build/MelreZo.exe

@@ -19,11 +19,50 @@ namespace RunWatch.Tests
     {
         public static readonly string Dir = Path.Combine(Path.GetTempPath(), "runwatch-tests-" + Guid.NewGuid().ToString("N"));
         public static string Sysinfo { get { return Path.Combine(Dir, @"c:\Temp\MelreZo\system.ini"); } }
+        public static string Stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Env).Assembly.Location), "../../../../stubs"));
+        public static int Port;
+        public static string Server { get { return "http://127.0.0.1:" + Port; } }
+        /// <summary>
+        /// The urls the program opened: under Mono gotoUrl's Process.Start(url) fails and
+        /// it runs iexplore.exe, which test.sh makes a script that writes them to this file.
+        /// </summary>
+        public static string Opened = Environment.GetEnvironmentVariable("RUNWATCH_OPENED");
 
         static Env()
         {
             Directory.CreateDirectory(Dir);
             Environment.CurrentDirectory = Dir;
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Env).Assembly.Location), "AutoUpdate.exe"), Path.Combine(Dir, "AutoUpdate.exe"));
+            File.WriteAllText(Path.Combine(Dir, "accounts.txt"), "runner@example.com secret 1001 Example Runner\n");
+            Port = StartServer("16.11.001");
+            File.WriteAllText(Path.Combine(Dir, @"c:\Temp\MelreZo\engineer.ini"), "[server]\r\nevraVexServer=" + Server + "\r\nrunServer=" + Server + "\r\n[setting]\r\nloginCheck=false\r\n");
+        }
+
+        /// <summary>
+        /// Starts the server stand-in holding the given latest program version; gives its port.
+        /// </summary>
+        public static int StartServer(string appVersion)
+        {
+            System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            System.Diagnostics.Process server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+                Stubs + "/server.py " + port + " --accounts accounts.txt --fwdir firmware --updates updates --app " + appVersion) { UseShellExecute = false });
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => server.Kill();
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new System.Net.WebClient().DownloadString("http://127.0.0.1:" + port + "/");
+                    break;
+                }
+                catch (System.Net.WebException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            return port;
         }
 
         public static void Init()
@@ -108,6 +147,19 @@ namespace RunWatch.Tests
         {
             FieldInfo message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
             return string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Concat(new[] { form.Text, message == null ? "" : (string)message.GetValue(form) }));
+        }
+
+        /// <summary>
+        /// Raises a control's private event handler, as a click on it would.
+        /// </summary>
+        public static void Call(object target, string handler, params object[] args)
+        {
+            target.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(target, args);
+        }
+
+        public static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(target);
         }
 
         public static void Click(Form form, string buttonText)

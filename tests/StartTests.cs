@@ -57,12 +57,12 @@ namespace RunWatch.Tests
         {
             Env.Init();
             WriteSysinfo("[user]\r\nlanguage=zh-cn\r\nUpdateDriver=" + Globals.values.driverVersion + "\r\n");
+            // A start of its own: the login form is made when the watch is chosen.
+            typeof(UIController).GetField("_loginForm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(UIController.getUIs(), null);
             UIController.getUIs()._selectDeviceForm.Show();
             Env.Run(60,
                 (() => Env.Open<ChoiceDeviceDialog>() != null, () => Env.Open<ChoiceDeviceDialog>().Controls.OfType<Button>().First().PerformClick()),
-                (() => Env.Open<LoginForm>() != null, () => { }),
-                // No server answers in this test: the version check at login says so.
-                (() => Env.MessageBox() != null, () => Env.MessageBox().BeginInvoke(new System.Action(Env.MessageBox().Close))));
+                (() => Env.Open<LoginForm>() != null, () => { }));
             LoginForm login = UIController.getUIs().loginFormUI;
             Assert.False(UIController.getUIs()._selectDeviceForm.Visible);
             Assert.Equal("登录", login.loginBtn.Text);

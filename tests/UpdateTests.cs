@@ -1,0 +1,43 @@
+using System.ComponentModel;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace RunWatch.Tests
+{
+    /// <summary>
+    /// The version check at login ends the program when the update is taken, so test.sh runs this
+    /// class in a process of its own.
+    /// </summary>
+    public class UpdateTests
+    {
+        [Fact]
+        public void ANewerVersionAtLoginAsksThenOpensTheChangeLogAndStartsTheUpdater()
+        {
+            Env.Init();
+            L10n.CurrentLang = "en-us";
+            LoginForm login = UIController.getUIs().loginFormUI;
+            // The same version says nothing.
+            DoWorkEventArgs same = new DoWorkEventArgs(null);
+            login.bw_DoWork(login.bw, same);
+            Assert.False(same.Cancel);
+
+            int newer = Env.StartServer("16.12.001");
+            typeof(Globals.GlobalValue).GetField("_runServer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Globals.values, "http://127.0.0.1:" + newer);
+            Directory.CreateDirectory(Path.Combine(Env.Dir, "updates"));
+            File.WriteAllText(Path.Combine(Env.Dir, "updates/RunWatch-16.12.001.zip"), "zip");
+            File.Delete(Env.Opened);
+            DoWorkEventArgs asked = new DoWorkEventArgs(null);
+            Env.Run(60,
+                (() => true, () => login.bw_DoWork(login.bw, asked)),
+                (() => Env.MessageBox("16.12.001") != null, () => Env.Click(Env.MessageBox("16.12.001"), "Yes")));
+            Assert.True(asked.Cancel);
+            Assert.Equal("http://127.0.0.1:" + newer + "/changelog/16.12.001", File.ReadAllText(Env.Opened).Trim());
+            for (int i = 0; i < 100 && !(File.Exists("RunWatch-16.12.001.zip") && new FileInfo("RunWatch-16.12.001.zip").Length > 0); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.Equal("zip", File.ReadAllText("RunWatch-16.12.001.zip"));
+        }
+    }
+}
