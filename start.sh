@@ -3,7 +3,9 @@
 # files of the code land, see README), with the stand-ins from stubs/ that it needs: the vendor's
 # server on 127.0.0.1:$PORT (accounts in run/accounts.txt, firmware files in run/firmware/,
 # update zips in run/updates/), pointed at by run/c:\Temp\MelreZo\engineer.ini, and the outside
-# updater run/AutoUpdate.exe. Extra lines for engineer.ini (such as "[setting]" and
+# updater run/AutoUpdate.exe, and a watch on $WATCH (/dev/ttyUSB0 unless set; empty for none)
+# whose memory is run/watch.bin (made with $RECORDS records, 5 unless set, when missing), its
+# options in WATCH_ARGS. Extra lines for engineer.ini (such as "[setting]" and
 # "loginCheck=false") can be given in ENGINEER_INI.
 set -e
 cd "$(dirname "$0")"
@@ -17,5 +19,11 @@ printf '[server]\r\nevraVexServer=http://127.0.0.1:%s\r\nrunServer=http://127.0.
     "$PORT" "$PORT" "$PORT" "$ENGINEER_INI" > 'c:\Temp\MelreZo\engineer.ini'
 python3 ../stubs/server.py "$PORT" --accounts accounts.txt --fwdir firmware --updates updates ${SERVER_ARGS} &
 server=$!
-trap 'kill $server' EXIT
-mono ../build/MelreZo.exe
+WATCH=${WATCH-/dev/ttyUSB0}
+if [ -n "$WATCH" ]; then
+    [ -f watch.bin ] || WATCH_ARGS="--records ${RECORDS:-5} $WATCH_ARGS"
+    python3 ../stubs/watch.py "$WATCH" --memory watch.bin ${WATCH_ARGS} &
+    watch=$!
+fi
+trap 'kill $server $watch' EXIT
+LD_PRELOAD=$PWD/../build/libptyshim.so mono ../build/MelreZo.exe

@@ -28,9 +28,13 @@ namespace RunWatch
             _errorReceiver = errorReceiver;
         }
 
+        /// <summary>
+        /// The ports a USB device can be on. The callers pass over COM1 and COM2, the machine's
+        /// own serial ports; under Linux those are /dev/ttyS*, left out here.
+        /// </summary>
         public List<string> getPorts()
         {
-            return SerialPort.GetPortNames().Distinct().ToList();
+            return SerialPort.GetPortNames().Where(name => !name.StartsWith("/dev/ttyS")).Distinct().ToList();
         }
 
         public bool Connected

@@ -17,6 +17,7 @@ namespace RunWatch.Tests
         {
             Env.Init();
             L10n.CurrentLang = "en-us";
+            new IniFile(Globals.values.SYSINFO, false).IniWriteValue("user", "language", "en-us");
             // A found watch lets the login go on at once; without one the form waits 30 s first.
             typeof(DeviceController).GetField("_canLogin", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(DeviceController.getInstance(), true);
         }
