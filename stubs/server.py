@@ -4,7 +4,8 @@
 It does the work the program asks of the real one, from what it is sent:
 - accounts (POST /ultima/aaa/login, /api/account/validate) from a plain file of lines
   "name password gid full name": 400 for a missing field, 403 for an unknown account, 401 for a
-  wrong password, else the account's ProfileSummaryData with a session cookie;
+  wrong password, else a session cookie with the account's ProfileSummaryData (login) or
+  {"valid": true} (validate);
 - social sign-in: GET /social/signin?service=N is the sign-in page of the provider (a plain
   stand-in), whose form posts an account's name and password and is sent on to
   /social/done?uid=...&token=...; POST /v20141007/aaa/loginViaSocialNetwork takes that token;
@@ -82,14 +83,18 @@ class Handler(BaseHTTPRequestHandler):
             return 401, None
         return 200, account
 
-    def profile(self, name, account):
+    def session(self, name):
+        """A new session of the account, as the Set-Cookie header that starts it."""
         cookie = hashlib.sha1(os.urandom(16)).hexdigest()
         with self.server.lock:
             self.server.sessions[cookie] = name
+        return ("Set-Cookie", "session=%s; path=/" % cookie)
+
+    def profile(self, name, account):
         body = json.dumps({"gid": account[1], "photoUrl": "", "showPhotoUrl": "", "lang": "",
                            "gotoUserActionUrl": self.base() + "/user/%d" % account[1],
                            "goose": {"username": name, "fullname": account[2]}, "requestCnt": 0})
-        self.answer(200, body, headers=[("Set-Cookie", "session=%s; path=/" % cookie)])
+        self.answer(200, body, headers=[self.session(name)])
 
     def body(self):
         return self.rfile.read(int(self.headers.get("Content-Length", 0)))
@@ -137,7 +142,7 @@ class Handler(BaseHTTPRequestHandler):
             if status != 200:
                 self.answer(status, json.dumps({"error": status}))
             elif url.path == "/api/account/validate":
-                self.answer(200, json.dumps({"valid": True}))
+                self.answer(200, json.dumps({"valid": True}), headers=[self.session(request["name"].strip().lower())])
             else:
                 self.profile(request["name"].strip().lower(), account)
         elif url.path == "/social/signin":
@@ -175,7 +180,9 @@ class Handler(BaseHTTPRequestHandler):
         if not cookie or cookie.group(1) not in self.server.sessions:
             self.answer(401, json.dumps({"error": 401}))
             return
-        start = data.find(b"\r\n\r\n")
+        # The client writes its opening boundary twice and no closing "--": the file runs from
+        # the end of its part's header to the last boundary.
+        start = data.find(b"\r\n\r\n", data.find(b"Content-Disposition"))
         end = data.rfind(b"\r\n--")
         try:
             memory = gzip.decompress(data[start + 4:end])

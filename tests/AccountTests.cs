@@ -22,25 +22,10 @@ namespace RunWatch.Tests
             typeof(DeviceController).GetField("_canLogin", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(DeviceController.getInstance(), true);
         }
 
-        private static void Login(string account, string password, params (Func<bool> ready, Action act)[] then)
-        {
-            LoginForm login = UIController.getUIs().loginFormUI;
-            var steps = new (Func<bool> ready, Action act)[then.Length + 1];
-            steps[0] = (() => true, () =>
-            {
-                login.Show();
-                login.accountTxt.Text = account;
-                login.pwdTxt.Text = password;
-                Env.Call(login, "loginBtn_Click", null, EventArgs.Empty);
-            });
-            Array.Copy(then, 0, steps, 1, then.Length);
-            Env.Run(60, steps);
-        }
-
         [Fact]
         public void AccountLoginOpensTheMainFormAndKeepsTheAccountForTheNextStart()
         {
-            Login("Runner@Example.com ", "secret", (() => Env.Open<MainForm>() != null, () => { }));
+            Env.Login("Runner@Example.com ", "secret", (() => Env.Open<MainForm>() != null, () => { }));
             Assert.Equal(1001, Globals.values.profileData.gid);
             Assert.False(UIController.getUIs().loginFormUI.Visible);
             IniFile ini = new IniFile(Globals.values.SYSINFO, false);
@@ -63,7 +48,7 @@ namespace RunWatch.Tests
                                  new[] { "runner@example.com", "", "Please enter your account and password." } };
             foreach (string[] c in cases)
             {
-                Login(c[0], c[1], (() => Env.MessageBox(c[2]) != null, () => Env.Click(Env.MessageBox(c[2]), "OK")));
+                Env.Login(c[0], c[1], (() => Env.MessageBox(c[2]) != null, () => Env.Click(Env.MessageBox(c[2]), "OK")));
                 Assert.True(UIController.getUIs().loginFormUI.Visible);
                 Assert.True(UIController.getUIs().loginFormUI.loginBtn.Enabled);
             }
@@ -78,7 +63,7 @@ namespace RunWatch.Tests
             File.Delete(Env.Opened);
             try
             {
-                Login("runner@example.com", "secret", (() => Env.Open<CustomInfoDialog>() != null, () =>
+                Env.Login("runner@example.com", "secret", (() => Env.Open<CustomInfoDialog>() != null, () =>
                 {
                     CustomInfoDialog dialog = Env.Open<CustomInfoDialog>();
                     Assert.Contains("No watch is connected", Env.Text(dialog));
@@ -164,7 +149,7 @@ namespace RunWatch.Tests
         [Fact]
         public void LogoutGoesBackToTheLoginFormAndClearsTheProfile()
         {
-            Login("runner@example.com", "secret", (() => Env.Open<MainForm>() != null, () => { }));
+            Env.Login("runner@example.com", "secret", (() => Env.Open<MainForm>() != null, () => { }));
             MainForm main = UIController.getUIs().mainFormUI;
             Env.Run(30, (() => true, () => Env.Call(main, "btnBack_Click", null, EventArgs.Empty)), (() => Env.Open<LoginForm>() != null, () => { }));
             Assert.False(main.Visible);

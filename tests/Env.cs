@@ -130,6 +130,46 @@ namespace RunWatch.Tests
             Assert.True(done == steps.Length, "timed out before step " + next);
         }
 
+        public static void Login(string account, string password, params (Func<bool> ready, Action act)[] then)
+        {
+            LoginForm login = UIController.getUIs().loginFormUI;
+            var steps = new (Func<bool> ready, Action act)[then.Length + 1];
+            steps[0] = (() => true, () =>
+            {
+                login.Show();
+                login.accountTxt.Text = account;
+                login.pwdTxt.Text = password;
+                Call(login, "loginBtn_Click", null, EventArgs.Empty);
+            });
+            Array.Copy(then, 0, steps, 1, then.Length);
+            Run(60, steps);
+        }
+
+        /// <summary>
+        /// Starts the watch stand-in on link (such as /dev/ttyUSB3), its memory in a file of that
+        /// name here; gives it once the link is there.
+        /// </summary>
+        public static System.Diagnostics.Process StartWatch(string link, string args)
+        {
+            string memory = Path.Combine(Dir, Path.GetFileName(link) + ".bin");
+            System.Diagnostics.Process watch = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+                Stubs + "/watch.py " + link + " --memory " + memory + " " + args) { UseShellExecute = false });
+            for (int i = 0; i < 100 && !File.Exists(link); i++)
+            {
+                Thread.Sleep(50);
+            }
+            return watch;
+        }
+
+        /// <summary>
+        /// Ends a stand-in as a pulled cable would: its port goes away.
+        /// </summary>
+        public static void Stop(System.Diagnostics.Process process)
+        {
+            System.Diagnostics.Process.Start("kill", process.Id.ToString()).WaitForExit();
+            process.WaitForExit();
+        }
+
         public static T Open<T>(Func<T, bool> where = null) where T : Form
         {
             return Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (where == null || where(f)));

@@ -6,8 +6,8 @@ using Xunit;
 namespace RunWatch.Tests
 {
     /// <summary>
-    /// The version check at login ends the program when the update is taken, so test.sh runs this
-    /// class in a process of its own.
+    /// The version check at login ends the program when the update is taken, so test.sh runs it in a
+    /// process of its own.
     /// </summary>
     public class UpdateTests
     {
