@@ -9,7 +9,6 @@ namespace RunWatch.Tests
     {
         private static void WriteSysinfo(string text)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Env.Sysinfo) == "" ? "." : Path.GetDirectoryName(Env.Sysinfo));
             File.WriteAllText(Env.Sysinfo, text);
         }
 
