@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -101,6 +103,46 @@ namespace RunWatch.Tests
         }
 
         [Fact]
+        public void DeleteAllOnAWatchThatStopsAnsweringSaysItCannotBeFound()
+        {
+            Process watch = Found(main, "--records 10");
+            try
+            {
+                Process.Start("kill", "-STOP " + watch.Id).WaitForExit();
+                Env.Run(120,
+                    (() => true, () => Env.Call(main, "btnDeleteAll_Click", null, EventArgs.Empty)),
+                    (() => Env.MessageBox("Delete all records") != null, () => Env.Click(Env.MessageBox("Delete all records"), "Yes")),
+                    (() => Env.MessageBox("Cannot find") != null, () => Env.Click(Env.MessageBox("Cannot find"), "OK")));
+                Assert.Equal(10, Present(PORT));
+            }
+            finally
+            {
+                Process.Start("kill", "-CONT " + watch.Id).WaitForExit();
+                Gone(main, watch);
+            }
+        }
+
+        [Fact]
+        public void TwoWatchesMakeTheLoginSayThereIsMoreThanOne()
+        {
+            Globals.values.GetType().GetField("_loginCheck", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(Globals.values, true);
+            Process first = Found(main, "");
+            Process second = Env.StartWatch("/dev/ttyUSB4", "");
+            try
+            {
+                Env.Run(90, (() => main.comboBox1.Items.Contains("/dev/ttyUSB4"), () => { }));
+                Env.Login("runner@example.com", "secret",
+                    (() => Env.MessageBox("More than one watch") != null, () => Env.Click(Env.MessageBox("More than one watch"), "OK")));
+                Assert.False(main.Visible);
+            }
+            finally
+            {
+                Env.Stop(second);
+                Gone(main, first);
+            }
+        }
+
+        [Fact]
         public void JumpBackSendsAWatchInItsBootLoaderBackToApplicationMode()
         {
             Assert.True(Globals.values.DEV);
@@ -132,6 +174,41 @@ namespace RunWatch.Tests
             {
                 Gone(main, watch);
                 main.Hide();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The receivers the watch jobs rest on, on a Watch of its own with no device search running.
+    /// </summary>
+    public class WatchReceiverTests
+    {
+        [Fact]
+        public void AnAnswerIsJoinedFromPiecesAWrongLineIsPassedOverAndSilenceTimesOut()
+        {
+            Env.Init();
+            Watch watch = new Watch(new List<string>());
+            watch.VersionState(Encoding.ASCII.GetBytes("$PTSI998,1*00\r\n$PTSI510,1,+8,1.00.17"), false);
+            Assert.Equal("", watch.getWatchType());
+            watch.VersionState(Encoding.ASCII.GetBytes(",0,0,R120*00\r\n"), false);
+            Assert.Equal("R120", watch.getWatchType());
+            Assert.Equal("1.00.17", watch.getWatchVersion());
+
+            Watch silent = new Watch(new List<string>());
+            Process device = Env.StartWatch("/dev/ttyUSB5", "--version 1.00.16");
+            try
+            {
+                Process.Start("kill", "-STOP " + device.Id).WaitForExit();
+                Assert.True(Env.Field<SerialPortHandler>(silent, "connection").connect("/dev/ttyUSB5"));
+                silent.queryDevInfo();
+                Assert.Equal("", silent.getWatchType());
+                Process.Start("kill", "-CONT " + device.Id).WaitForExit();
+                silent.queryDevInfo();
+                Assert.Equal("1.00.16", silent.getWatchVersion());
+            }
+            finally
+            {
+                Env.Stop(device);
             }
         }
     }
