@@ -224,6 +224,10 @@ namespace RunWatch
         }
         private void comboxLang_SelectedIndexChanged(object sender, EventArgs e)
         {
+            // Mono raises no TextChanged when an entry of a DropDownList is picked.
+            Item item = comboxLang.SelectedItem as Item;
+            if (item != null && item.Value != L10n.CurrentLang)
+                comboxLang_TextChanged(sender, e);
         }
 
         private void PreferenceForm_FormClosed(object sender, FormClosedEventArgs e)

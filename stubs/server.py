@@ -25,6 +25,15 @@ TABLES = (32768, 36864)
 RECORDS, RECORD_SIZE, PRESENT = 85, 48, 0x55
 
 
+def version(text):
+    """A version such as 1.00.20 as numbers; None for anything else, such as the "reUpgrade" of a
+    watch left in its boot loader by a failed upgrade, which needs one."""
+    try:
+        return tuple(int(part) for part in text.split("."))
+    except ValueError:
+        return None
+
+
 def records_of(memory):
     """The record entries of the current table: the one with the larger counter, 0xFFFFFFFF unused."""
     counters = [struct.unpack_from("<I", memory, t)[0] for t in TABLES]
@@ -110,7 +119,8 @@ class Handler(BaseHTTPRequestHandler):
                                          "changeLog": self.base() + "/changelog/%s" % args.app}))
         elif url.path in ("/app/CheckFwVersion/", "/vendor/CheckAlrezaFwVersion/"):
             series = "R120" if url.path.startswith("/vendor") else "GW770"
-            newer = query.get("fwVer", "") < args.fw
+            sent = version(query.get("fwVer", ""))
+            newer = sent is None or sent < version(args.fw)
             name = "%s-%s.bin" % (series, args.fw)
             self.answer(200, json.dumps({"upgrade": newer, "url": self.base() + "/firmware/" + name if newer else "",
                                          "newVersion": args.fw, "changeLog": self.base() + "/changelog/" + name}))

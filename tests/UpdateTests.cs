@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.IO;
 using System.Reflection;
@@ -37,6 +38,32 @@ namespace RunWatch.Tests
             {
                 System.Threading.Thread.Sleep(100);
             }
+            Assert.Equal("zip", File.ReadAllText("RunWatch-16.12.001.zip"));
+        }
+
+        [Fact]
+        public void CheckVersionInThePreferencesSaysWhenItIsTheLatestAndOtherwiseStartsTheUpdater()
+        {
+            Env.Init();
+            L10n.CurrentLang = "en-us";
+            PreferenceForm preference = UIController.getUIs().preferenceFormUI;
+            Env.Run(60,
+                (() => true, () => preference.Show()),
+                (() => true, () => Env.Call(preference, "btnSync_Click", null, EventArgs.Empty)),
+                (() => Env.MessageBox("You have the latest version (16.11.001).") != null, () => Env.Click(Env.MessageBox("You have the latest version"), "OK")));
+
+            int newer = Env.StartServer("16.12.001");
+            typeof(Globals.GlobalValue).GetField("_runServer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Globals.values, "http://127.0.0.1:" + newer);
+            Directory.CreateDirectory(Path.Combine(Env.Dir, "updates"));
+            File.WriteAllText(Path.Combine(Env.Dir, "updates/RunWatch-16.12.001.zip"), "zip");
+            Env.Run(60,
+                (() => true, () => Env.Call(preference, "btnSync_Click", null, EventArgs.Empty)),
+                (() => Env.MessageBox("16.12.001") != null, () => Env.Click(Env.MessageBox("16.12.001"), "Yes")));
+            for (int i = 0; i < 100 && !(File.Exists("RunWatch-16.12.001.zip") && new FileInfo("RunWatch-16.12.001.zip").Length > 0); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.Equal("http://127.0.0.1:" + newer + "/changelog/16.12.001", File.ReadAllText(Env.Opened).Trim());
             Assert.Equal("zip", File.ReadAllText("RunWatch-16.12.001.zip"));
         }
     }
