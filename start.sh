@@ -5,7 +5,8 @@
 # update zips in run/updates/), pointed at by run/c:\Temp\MelreZo\engineer.ini, and the outside
 # updater run/AutoUpdate.exe, and a watch on $WATCH (/dev/ttyUSB0 unless set; empty for none)
 # whose memory is run/watch.bin (made with $RECORDS records, 5 unless set, when missing), its
-# options in WATCH_ARGS. Extra lines for engineer.ini (such as "[setting]" and
+# options in WATCH_ARGS, and a Care device on $CARE when set (such as /dev/ttyUSB1; CARE_ARGS="--boot"
+# starts it in its boot loader) that saves the image it receives to run/care-image.bin. Extra lines for engineer.ini (such as "[setting]" and
 # "loginCheck=false") can be given in ENGINEER_INI.
 set -e
 cd "$(dirname "$0")"
@@ -25,5 +26,9 @@ if [ -n "$WATCH" ]; then
     python3 ../stubs/watch.py "$WATCH" --memory watch.bin ${WATCH_ARGS} &
     watch=$!
 fi
-trap 'kill $server $watch' EXIT
+if [ -n "$CARE" ]; then
+    python3 ../stubs/care.py "$CARE" --image care-image.bin ${CARE_ARGS} &
+    care=$!
+fi
+trap 'kill $server $watch $care' EXIT
 LD_PRELOAD=$PWD/../build/libptyshim.so mono ../build/MelreZo.exe

@@ -25,10 +25,10 @@ run() {
     xvfb-run -a mono "$runner" Tests.dll -noshadow -appdomains denied "$@" | tee -a /tmp/runwatch-tests.log || true
 }
 : > /tmp/runwatch-tests.log
-run -class RunWatch.Tests.RulesTests -class RunWatch.Tests.StartTests -class RunWatch.Tests.AccountTests
+run -class RunWatch.Tests.RulesTests -class RunWatch.Tests.CareRulesTests -class RunWatch.Tests.StartTests -class RunWatch.Tests.AccountTests
 # The device, sync and update tests each run in a process of their own, as a start of the program
 # would: its device search, login and forms are one per process, and taking an update ends it.
-for test in $(grep -h -A1 '\[Fact\]' ../../../WatchTests.cs ../../../SyncTests.cs ../../../UpdateTests.cs ../../../PreferenceTests.cs | grep -o 'public void [A-Za-z]*' | cut -d' ' -f3); do
+for test in $(grep -h -A1 '\[Fact\]' ../../../WatchTests.cs ../../../SyncTests.cs ../../../UpdateTests.cs ../../../PreferenceTests.cs ../../../CareTests.cs | grep -o 'public void [A-Za-z]*' | cut -d' ' -f3); do
     run -method "*.$test"
 done
 awk -v runs=$runs '/Total:/ { gsub(",", ""); n++; p += $3 - $7 - $5; f += $7 + $5 }

@@ -16,7 +16,9 @@ state:
   mode.
 The byte 0x01 (the program's liveness probe) is never answered.
 """
-import argparse, os, signal, struct, sys, tty
+import argparse, os, struct
+
+from ptydevice import serve
 
 ACTIVITY = 8 * 1024 * 1024
 TABLES = (32768, 36864)
@@ -153,19 +155,7 @@ def main():
         with open(args.memory, "wb") as f:
             f.write(memory)
     watch = Watch(args)
-    master, slave = os.openpty()
-    tty.setraw(slave)
-    if os.path.lexists(args.link):
-        os.remove(args.link)
-    os.symlink(os.ttyname(slave), args.link)
-    signal.signal(signal.SIGTERM, lambda *a: sys.exit(0))
-    try:
-        while True:
-            answer = watch.receive(os.read(master, 65536))
-            if answer:
-                os.write(master, answer)
-    finally:
-        os.remove(args.link)
+    serve(args.link, watch.receive)
 
 
 if __name__ == "__main__":

@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -60,6 +63,84 @@ namespace RunWatch.Tests
             ini.IniWriteValue("user", "long", new string('x', 300));
             Assert.Equal(254, ini.IniReadValue("user", "long").Length);
             Assert.Equal("", new IniFile(path, true).IniReadValue("user", "language"));
+        }
+    }
+
+    /// <summary>
+    /// The HEX reader's and the packet builder's rules, with no device.
+    /// </summary>
+    public class CareRulesTests
+    {
+        [Fact]
+        public void TheHexReaderTakesDataRecordsOnlyPadsToFourAndComputesTheCrc()
+        {
+            string file = Path.Combine(Env.Dir, "rules.hex");
+            File.WriteAllText(file, CareTests.Record(4, 0, new byte[] { 0, 1 }) + CareTests.Record(0, 0, new byte[] { 1, 2, 3, 4, 5 })
+                + CareTests.Record(2, 0, new byte[] { 0x10, 0 }) + CareTests.Record(0, 5, new byte[] { 6, 7 }) + CareTests.Record(1, 0, new byte[0]));
+            IntelHexInputStream hex = new IntelHexInputStream(file);
+            hex.calculateBinSizeAndCrc();
+            byte[] padded = { 1, 2, 3, 4, 5, 6, 7, 0 };
+            Assert.Equal(8, hex.getAppImageBinSize());
+            Assert.Equal(CareTests.Crc(padded), hex.getCrc());
+            byte[] read = new byte[20];
+            Assert.Equal(8, hex.readPacket(read, 0, 20));
+            Assert.Equal(padded, read.Take(8));
+
+            string longLine = Path.Combine(Env.Dir, "long.hex");
+            File.WriteAllText(longLine, CareTests.Record(0, 0, new byte[17]) + CareTests.Record(1, 0, new byte[0]));
+            Assert.Contains("size = 17", Assert.ThrowsAny<Exception>(() => new IntelHexInputStream(longLine).calculateBinSizeAndCrc()).Message);
+            string noEnd = Path.Combine(Env.Dir, "noend.hex");
+            File.WriteAllText(noEnd, CareTests.Record(0, 0, new byte[] { 1 }));
+            Assert.Contains("Not a HEX file", Assert.ThrowsAny<Exception>(() => new IntelHexInputStream(noEnd).calculateBinSizeAndCrc()).Message);
+        }
+
+        [Fact]
+        public void EachPacketIsFramedAndTheNextGoesOutOnlyOnAWholeAck()
+        {
+            string file = Path.Combine(Env.Dir, "frames.hex");
+            byte[] data = CareTests.Hex(file);
+            List<byte[]> sent = new List<byte[]>();
+            bool? result = null;
+            CareDfuUart dfu = new CareDfuUart(line => { }, max => { }, inc => { });
+            dfu.uartDataReqEvent += (sender, message) =>
+            {
+                SysModUart.EventArgsUartDataReq request = (SysModUart.EventArgsUartDataReq)message.messageArgs;
+                sent.Add(request.txBytes.Take(request.txBytesLen).ToArray());
+            };
+            dfu.downloadResultIndEvent += (sender, e) => result = e.downloadResult;
+            Action<byte[]> receive = bytes =>
+            {
+                SysMods.SysMessage indication = new SysMods.SysMessage();
+                indication.messageArgs = new SysModUart.EventArgsUartDataInd { rxBytes = bytes };
+                dfu.handleUartInd("port", indication);
+            };
+            byte[] ack = { 0x63, 0x61, 0x72, 0x65, 0x01, 0x05, 0x05, 0xF0 };
+
+            dfu.doDfuFirmwareDownload(file);
+            Assert.Equal(new byte[] { 0x63, 0x61, 0x72, 0x65, 1, 0, 0, 0, 0xA5, 0xA5, 0xF0 }, sent.Last());
+            receive(ack.Take(5).ToArray());
+            receive(new byte[] { 0x00 });
+            receive(ack.Skip(5).ToArray());
+            Assert.Single(sent);
+            receive(ack.Take(5).ToArray());
+            receive(ack.Skip(5).ToArray());
+            Assert.Equal(2, sent.Count);
+            byte[] start = { 2, 0, 0, 0, 0x48, 1, 0, 0 };
+            Assert.Equal(new byte[] { 0x63, 0x61, 0x72, 0x65, 8, 0, 0, 0 }.Concat(start).Concat(new byte[] { (byte)start.Aggregate(0, (x, b) => x ^ b), 0xF0 }), sent.Last());
+            for (int i = 0; i < 4; i++)
+            {
+                receive(ack);
+            }
+            Assert.Equal(6, sent.Count);
+            Assert.Equal(new byte[] { 1, 0, 0, 0 }, sent[2].Skip(8).Take(4));
+            Assert.Equal(246, sent[3].Length);
+            Assert.Equal(data.Take(232), sent[3].Skip(12).Take(232));
+            Assert.Equal(data.Skip(232).Concat(new byte[3]), sent[4].Skip(12).Take(96));
+            Assert.Equal(new byte[] { 4, 0, 0, 0 }, sent[5].Skip(8).Take(4));
+            Assert.Null(result);
+            receive(ack);
+            Assert.True(result);
+            dfu.doCloseFirmware();
         }
     }
 }
