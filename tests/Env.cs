@@ -133,15 +133,17 @@ namespace RunWatch.Tests
         public static void Login(string account, string password, params (Func<bool> ready, Action act)[] then)
         {
             LoginForm login = UIController.getUIs().loginFormUI;
-            var steps = new (Func<bool> ready, Action act)[then.Length + 1];
-            steps[0] = (() => true, () =>
+            var steps = new (Func<bool> ready, Action act)[then.Length + 2];
+            steps[0] = (() => true, () => login.Show());
+            // The form's first showing checks the version in the background and, once that ends,
+            // logs in by itself when a password is filled in: the fields wait for it.
+            steps[1] = (() => !login.bw.IsBusy, () =>
             {
-                login.Show();
                 login.accountTxt.Text = account;
                 login.pwdTxt.Text = password;
                 Call(login, "loginBtn_Click", null, EventArgs.Empty);
             });
-            Array.Copy(then, 0, steps, 1, then.Length);
+            Array.Copy(then, 0, steps, 2, then.Length);
             Run(60, steps);
         }
 
