@@ -84,7 +84,6 @@ namespace RunWatch
             SafeSerialPort port = new SafeSerialPort();
             port.PortName = _portName;
             port.BaudRate = _baudRate;
-            port.ReadTimeout = 100;
             port.Open();
             if (!port.IsOpen)
             {
@@ -135,11 +134,14 @@ namespace RunWatch
                 int count;
                 try
                 {
-                    count = port.Read(buffer, 0, buffer.Length);
-                }
-                catch (TimeoutException)
-                {
-                    continue;
+                    // Under Mono a thread waiting inside Read keeps Environment.Exit (the close
+                    // buttons) from ending the process, so it only reads what has come.
+                    if (port.BytesToRead == 0)
+                    {
+                        Thread.Sleep(10);
+                        continue;
+                    }
+                    count = port.Read(buffer, 0, Math.Min(buffer.Length, port.BytesToRead));
                 }
                 catch (Exception)
                 {
