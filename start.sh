@@ -32,3 +32,5 @@ if [ -n "$CARE" ]; then
 fi
 trap 'kill $server $watch $care' EXIT
 LD_PRELOAD=$PWD/../build/libptyshim.so mono ../build/MelreZo.exe
+# An update the program hands to AutoUpdate.exe as it ends is downloaded from the server stand-in.
+while pgrep -f AutoUpdate.exe > /dev/null; do sleep 1; done
