@@ -29,7 +29,6 @@ namespace RunWatch
             this.portName = portName;
             InitializeComponent();
             L10n.SwitchLanguage(this, L10n.CurrentLang);
-            Text += " " + portName;
         }
 
         private void InitializeComponent()
