@@ -253,8 +253,8 @@ namespace RunWatch
                 _profileData = new ProfileSummaryData();
                 _profileData.gid = 0;
 
-                // Every file path below is this folder plus a name joined with +, so the trailing
-                // backslash must stay. The folder itself is only created by setBaseTempFolder.
+                // Every file path below but DEVINFO is this folder plus a name joined with +, so the
+                // trailing backslash must stay. The folder itself is only created by setBaseTempFolder.
                 _WRITE_DIR = @"c:\Temp\MelreZo\";
                 _OUPUT_FILE = _WRITE_DIR + @"dl.bin";
                 _CHECK_FILE = _WRITE_DIR + @"DlDa.bin";
@@ -262,7 +262,9 @@ namespace RunWatch
                 _UPGRADE_FILE_DEV = _WRITE_DIR + @"Dfwev.bin";
                 _LOG_FILE = _WRITE_DIR + @"LogFile.txt";
                 _SYSINFO = _WRITE_DIR + @"system.ini";
-                _DEVINFO = _WRITE_DIR + @"engineer.ini";
+                // DEVINFO redirects the servers, so it is read from the user's own folder, which
+                // other users cannot write, not from the shared temp folder.
+                _DEVINFO = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelreZo", "engineer.ini");
 
                 _wsfmsServer = "https://wsfms.vendor.example";
                 _evraVexServer = "https://accounts.vendor.example";

@@ -35,7 +35,10 @@ namespace RunWatch.Tests
             File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Env).Assembly.Location), "AutoUpdate.exe"), Path.Combine(Dir, "AutoUpdate.exe"));
             File.WriteAllText(Path.Combine(Dir, "accounts.txt"), "runner@example.com secret 1001 Example Runner\n");
             Port = StartServer("16.11.001");
-            File.WriteAllText(Path.Combine(Dir, @"c:\Temp\MelreZo\engineer.ini"), "[server]\r\nevraVexServer=" + Server + "\r\nrunServer=" + Server + "\r\n[setting]\r\nloginCheck=false\r\n");
+            // The engineer settings are read from the user's own folder (a home of its own per run).
+            string engineer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelreZo");
+            Directory.CreateDirectory(engineer);
+            File.WriteAllText(Path.Combine(engineer, "engineer.ini"), "[server]\r\nevraVexServer=" + Server + "\r\nrunServer=" + Server + "\r\n[setting]\r\nloginCheck=false\r\n");
         }
 
         /// <summary>
