@@ -104,10 +104,9 @@ namespace RunWatch
                 Log.logger.error("Connecting Timeout [Url] : " + url);
                 MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString(), L10n.getL10nStr("Warning").ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                string result = httpWebR.GetResponse(isSchema);
-                Log.logger.error("Server Exception Fail [Url] : " + url + " [Res] : " + result);
+                Log.logger.error("Server Exception Fail [Url] : " + url + " [Exception] : " + ex.Message);
                 MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString());
                 return false;
             }
@@ -160,10 +159,9 @@ namespace RunWatch
                 Log.logger.error("Connecting Timeout [Url] : " + url);
                 MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString(), L10n.getL10nStr("Warning").ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                string result = httpWebR.GetResponse(isSchema);
-                Log.logger.error("Server Exception Fail [Url] : " + url + " [Res] : " + result);
+                Log.logger.error("Server Exception Fail [Url] : " + url + " [Exception] : " + ex.Message);
                 MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString());
                 return false;
             }
@@ -296,8 +294,8 @@ namespace RunWatch
             {
                 if (System.IO.File.Exists(storedFile))
                     System.IO.File.Delete(storedFile);
-                System.Net.WebClient Client = new WebClient();
-                Client.DownloadFile(url, storedFile);
+                using (System.Net.WebClient Client = new WebClient())
+                    Client.DownloadFile(url, storedFile);
             }
             catch (Exception ex)
             {
@@ -345,7 +343,7 @@ namespace RunWatch
                 catch
                 {
                     if(model != 1){
-                        MessageBox.Show(String.Format(L10n.getL10nStr("LastVersion"), @Globals.values.APP_VERSION));
+                        MessageBox.Show(L10n.getL10nStr("ServerFail"));
                     }
                 }
             }

@@ -140,6 +140,7 @@ namespace RunWatch
                 dataStream = webResponse.GetResponseStream();
                 StreamReader reader = new StreamReader(dataStream);
                 responseFromServer = reader.ReadToEnd();
+                reader.Close();
                 if (webResponse.ToString().Contains("400") || webResponse.StatusCode == HttpStatusCode.BadRequest)
                 {
                     httpStatusCode2 = HttpStatusCode.BadRequest;
@@ -196,10 +197,11 @@ namespace RunWatch
                             cookie = "";
                             cookie = response.Headers.Get("Set-Cookie");
                             // Set-Cookie may hold several cookies joined by commas, and only the
-                            // last piece is kept. Example: "a=1; path=/,b=2; path=/" stores "b=2;
-                            // path=/". A missing header makes the split throw, and the general
-                            // catch then shows the server failure message.
-                            String[] ret = System.Text.RegularExpressions.Regex.Split(cookie, ",");
+                            // last cookie is kept. Example: "a=1; path=/,b=2; path=/" stores "b=2;
+                            // path=/". Only a comma followed by a name and "=" starts a cookie, so
+                            // the comma in an Expires date stays. A missing header makes the split
+                            // throw, and the general catch then shows the server failure message.
+                            String[] ret = System.Text.RegularExpressions.Regex.Split(cookie, ",(?=[^;,]*=)");
                             if (ret.Length > 0)
                             {
                                 Globals.values.cookie = ret[ret.Length - 1];
@@ -265,6 +267,7 @@ namespace RunWatch
             // unlikely.
             string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
             byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+            byte[] trailerbytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
 
             HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(url);
             wr.Method = "POST";
@@ -292,7 +295,7 @@ namespace RunWatch
 
             foreach (var file in files) {
 
-                string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\";\r\n Content-Type: application/dl.bin.gz\r\n\r\n";
+                string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\";\r\nContent-Type: application/dl.bin.gz\r\n\r\n";
                 int totalSize = 0;
                 // Every file is posted under the field name "files[]" with its full local path as
                 // filename.
@@ -301,6 +304,7 @@ namespace RunWatch
                 rs.Write(headerbytes, 0, headerbytes.Length);
                 FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
                 byte[] buffer = new byte[8192];
+                PG.Value = 0;
                 PG.Maximum = (int)fileStream.Length;
                 PG.Step = buffer.Length;
                 PG.Visible = true;
@@ -325,21 +329,11 @@ namespace RunWatch
                     }
                 }
 
-                rs.Write(boundarybytes, 0, boundarybytes.Length);
+                // The boundary after the last file closes the body with "--".
+                byte[] endbytes = file == files.Last() ? trailerbytes : boundarybytes;
+                rs.Write(endbytes, 0, endbytes.Length);
                 fileStream.Close();
             }
-            // Must be set before GetRequestStream.
-            wr.ContentLength = rs.Length;
-            Stream requestStream = wr.GetRequestStream();
-
-
-            // Rewind, since writing left the position at the end.
-            rs.Position = 0;
-            byte[] tempBuffer = new byte[rs.Length];
-            rs.Read(tempBuffer, 0, tempBuffer.Length);
-            rs.Close();
-            requestStream.Write(tempBuffer, 0, tempBuffer.Length);
-            requestStream.Close();
             string responseFromServer = "";
             // This cast runs outside the try, so a progress bar on any other form type throws to
             // the caller.
@@ -347,6 +341,17 @@ namespace RunWatch
             HttpWebResponse WebResp = null;
             try
             {
+                // Must be set before GetRequestStream.
+                wr.ContentLength = rs.Length;
+                // Rewind, since writing left the position at the end.
+                rs.Position = 0;
+                byte[] tempBuffer = new byte[rs.Length];
+                rs.Read(tempBuffer, 0, tempBuffer.Length);
+                rs.Close();
+                using (Stream requestStream = wr.GetRequestStream())
+                {
+                    requestStream.Write(tempBuffer, 0, tempBuffer.Length);
+                }
                 oMsgForm.syncLab.Text = string.Format(L10n.getL10nStr("GetResponse"), Globals.values.WATCH_NAME);
                 Log.logger.info(oMsgForm.syncLab.Text);
                 WebResp = (HttpWebResponse)wr.GetResponse();
@@ -398,6 +403,13 @@ namespace RunWatch
             {
                 Globals.values.uploadSuccess = 0;
                 MessageBox.Show(L10n.getL10nStr("ServerFail").ToString(), L10n.getL10nStr("Warning").ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            finally
+            {
+                if (WebResp != null)
+                {
+                    WebResp.Close();
+                }
             }
         }
         /// <summary>

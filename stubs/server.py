@@ -4,21 +4,23 @@
 It does the work the program asks of the real one, from what it is sent:
 - accounts (POST /ultima/aaa/login, /api/account/validate) from a plain file of lines
   "name password gid full name": 400 for a missing field, 403 for an unknown account, 401 for a
-  wrong password, else a session cookie with the account's ProfileSummaryData (login) or
-  {"valid": true} (validate);
+  wrong password, else a session cookie (with an Expires date a day on) with the account's
+  ProfileSummaryData (login) or {"valid": true} (validate);
 - social sign-in: GET /social/signin?service=N is the sign-in page of the provider (a plain
   stand-in), whose form posts an account's name and password and is sent on to
   /social/done?uid=...&token=...; POST /v20141007/aaa/loginViaSocialNetwork takes that token;
 - version checks (/app/CheckPcClientVersion/, /app/CheckFwVersion/, /vendor/CheckAlrezaFwVersion/)
   compare what they are sent with the latest versions it holds (--app, --fw);
 - firmware files from a folder (--fwdir) under /firmware/, and the update zip under /update/;
-- uploads (POST /activity/uploadFile/): the dl.bin.gz of the multipart body is unpacked, the
-  current record table of the watch memory read, and each record present answered as "found"
-  when it was uploaded before, else "inserted" with an id and an actionUrl on this server;
+- uploads (POST /activity/uploadFile/): the dl.bin.gz of the multipart body (its part named
+  files[] with a Content-Type header of its own, the body closed by its last delimiter) is
+  unpacked, the current record table of the watch memory read, and each record present
+  answered as "found" when it was uploaded before, else "inserted" with an id and an actionUrl
+  on this server;
   uploads.log counts them;
 - pages for register, forget, the website and each activity.
 """
-import argparse, gzip, hashlib, json, os, re, struct, sys, threading, urllib.parse
+import argparse, email.utils, gzip, hashlib, json, os, re, struct, sys, threading, time, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 TABLES = (32768, 36864)
@@ -97,7 +99,7 @@ class Handler(BaseHTTPRequestHandler):
         cookie = hashlib.sha1(os.urandom(16)).hexdigest()
         with self.server.lock:
             self.server.sessions[cookie] = name
-        return ("Set-Cookie", "session=%s; path=/" % cookie)
+        return ("Set-Cookie", "session=%s; expires=%s; path=/" % (cookie, email.utils.formatdate(time.time() + 86400, usegmt=True)))
 
     def profile(self, name, account):
         body = json.dumps({"gid": account[1], "photoUrl": "", "showPhotoUrl": "", "lang": "",
@@ -190,13 +192,20 @@ class Handler(BaseHTTPRequestHandler):
         if not cookie or cookie.group(1) not in self.server.sessions:
             self.answer(401, json.dumps({"error": 401}))
             return
-        # The client writes its opening boundary twice and no closing "--": the file runs from
-        # the end of its part's header to the last boundary.
-        start = data.find(b"\r\n\r\n", data.find(b"Content-Disposition"))
-        end = data.rfind(b"\r\n--")
+        # The parts lie between the delimiters (CRLF, "--", boundary); the last one is followed by
+        # "--". The file is the part named files[] whose Content-Type is a header line of its own.
+        boundary = re.search(r"boundary=([^;\s]+)", self.headers.get("Content-Type", ""))
+        parts = (b"\r\n" + data).split(b"\r\n--" + boundary.group(1).encode()) if boundary else [b""]
+        memory = None
+        for part in parts[1:-1] if parts[-1].startswith(b"--") else []:
+            head, _, body = part.partition(b"\r\n\r\n")
+            lines = head.split(b"\r\n")
+            if any(line.startswith(b"Content-Disposition:") and b'name="files[]"' in line for line in lines) \
+                    and b"Content-Type: application/dl.bin.gz" in lines:
+                memory = body
         try:
-            memory = gzip.decompress(data[start + 4:end])
-        except (OSError, EOFError):
+            memory = gzip.decompress(memory)
+        except (OSError, EOFError, TypeError):
             self.answer(400, json.dumps({"error": "no dl.bin.gz"}))
             return
         found, inserted = [], []
