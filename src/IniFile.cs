@@ -88,7 +88,7 @@ namespace RunWatch
                 // and "b=2". An empty section yields one empty string.
                 for (int i = 0; i < bytesReturned - 1; i++)
                 {
-                    returnString.Append((char)Marshal.ReadByte(new System.IntPtr(pReturnedString.ToInt32() + i)));
+                    returnString.Append((char)Marshal.ReadByte(new System.IntPtr(pReturnedString.ToInt64() + i)));
                 }
             }
             finally

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the two profile functions of Windows' kernel32 that the program calls
- * through IniFile (WritePrivateProfileString, GetPrivateProfileString). Mono resolves
+ * Stand-in for the profile functions of Windows' kernel32 that the program calls through
+ * IniFile (WritePrivateProfileString, GetPrivateProfileString, GetPrivateProfileSection). Mono resolves
  * [DllImport("kernel32")] to libkernel32.so in the exe's folder, where the build puts this.
  * It reads and writes the plain INI file: "[section]" lines, then "key=value" lines; section and
  * key names match without regard to case, and white space around names and values is dropped.
@@ -194,4 +194,28 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     buf[n] = 0;
     release(&ini);
     return (int)n;
+}
+
+/* Copies the section's key=value lines, each ending in a NUL, and one more NUL after the last;
+ * returns the count without that last NUL. Lines that do not fit are left out. */
+int GetPrivateProfileSection(const char *section, char *buf, int size, const char *path)
+{
+    ini_t ini;
+    int header, end, i, n = 0;
+    int len;
+    if (size < 2)
+        return 0;
+    load(path, &ini);
+    header = section ? find_section(&ini, section) : -1;
+    end = header >= 0 ? section_end(&ini, header) : -1;
+    for (i = header + 1; i < end; i++) {
+        len = (int)strlen(ini.line[i]);
+        if (strchr(ini.line[i], '=') && n + len + 2 <= size) {
+            memcpy(buf + n, ini.line[i], len + 1);
+            n += len + 1;
+        }
+    }
+    buf[n] = 0;
+    release(&ini);
+    return n;
 }

@@ -58,6 +58,7 @@ namespace RunWatch.Tests
             ini.IniWriteValue("user", "Language", "zh-cn");
             Assert.Equal("zh-cn", ini.IniReadValue("User", "LANGUAGE"));
             Assert.Equal("http://127.0.0.1:1", ini.IniReadValue("server", "runServer"));
+            Assert.Equal(new[] { "runServer=http://127.0.0.1:1" }, ini.ReadSection("server"));
             ini.IniWriteValue("user", "china", null);
             Assert.Equal("", ini.IniReadValue("user", "china"));
             ini.IniWriteValue("user", "long", new string('x', 300));
@@ -85,6 +86,16 @@ namespace RunWatch.Tests
             byte[] read = new byte[20];
             Assert.Equal(8, hex.readPacket(read, 0, 20));
             Assert.Equal(padded, read.Take(8));
+            string five = Path.Combine(Env.Dir, "five.hex");
+            File.WriteAllText(five, CareTests.Record(0, 0, new byte[] { 1, 2, 3, 4, 5 }) + CareTests.Record(1, 0, new byte[0]));
+            hex = new IntelHexInputStream(five);
+            hex.calculateBinSizeAndCrc();
+            byte[] three = new byte[3];
+            List<byte> pieces = new List<byte>();
+            for (int n; (n = hex.readPacket(three, 0, 3)) > 0; pieces.AddRange(three.Take(n)))
+            {
+            }
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 0, 0, 0 }, pieces);
 
             string longLine = Path.Combine(Env.Dir, "long.hex");
             File.WriteAllText(longLine, CareTests.Record(0, 0, new byte[17]) + CareTests.Record(1, 0, new byte[0]));
@@ -139,6 +150,23 @@ namespace RunWatch.Tests
             Assert.Equal(new byte[] { 4, 0, 0, 0 }, sent[5].Skip(8).Take(4));
             Assert.Null(result);
             receive(ack);
+            Assert.True(result);
+            dfu.doCloseFirmware();
+
+            // Each packet is resent once before its ack: an ack starts the three resends again.
+            result = null;
+            dfu.doDfuFirmwareDownload(file);
+            for (int i = 0; i < 6; i++)
+            {
+                int count = sent.Count;
+                for (int wait = 0; wait < 30 && sent.Count == count; wait++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.Equal(count + 1, sent.Count);
+                Assert.Equal(sent[count - 1], sent[count]);
+                receive(ack);
+            }
             Assert.True(result);
             dfu.doCloseFirmware();
         }
