@@ -241,12 +241,13 @@ namespace RunWatch
 
             if (version.number != Globals.values.APP_VERSION && version.url != "")
             {
-                DialogResult r = MessageBox.Show(
+                // The form's own thread shows the dialog that the form owns.
+                DialogResult r = (DialogResult)Invoke(new Func<DialogResult>(() => MessageBox.Show(
                         this,
                         String.Format(L10n.getL10nStr("NewVerMsg"), version.number),
                         L10n.getL10nStr("NewVerTitle"),
                         MessageBoxButtons.YesNo
-                );
+                )));
                 if (r == DialogResult.Yes)
                 {
                     EvraVexAPI.gotoUrl(version.changeLog);
@@ -478,7 +479,7 @@ namespace RunWatch
             Globals.values._LoginToken = null;
 
             //clear saved
-            RegTable.SetRegistData("SocialNetwork gid", Globals.values._LoginType);
+            RegTable.SetRegistData("SocialNetwork gid", "");
             RegTable.SetRegistData("SocialNetwork service", "");
             RegTable.SetRegistData("SocialNetwork uid", "");
             RegTable.SetRegistData("SocialNetwork token", "");

@@ -51,6 +51,7 @@ namespace RunWatch
                 this._deviceName = deviceName;
                 this._deviceType = DeviceController.getInstance().getWatchDevice(this._deviceName).getWatchType();
                 this._deviceVersion = DeviceController.getInstance().getWatchDevice(this._deviceName).getWatchVersion();
+                this._deviceUsage = DeviceController.getInstance().getWatchDevice(this._deviceName).getWatchUsage();
                 this.refresh();
 
             }
@@ -254,8 +255,8 @@ namespace RunWatch
 
         }
         /// <summary>
-        /// Runs off the UI thread; the message box is owned by this form and the download starts
-        /// only after the user answers Yes.
+        /// Runs off the UI thread; the message box is owned by this form, shown on the form's own
+        /// thread, and the download starts only after the user answers Yes.
         /// </summary>
         private void _startUpgrade()
         {
@@ -266,7 +267,7 @@ namespace RunWatch
             // no update is offered.
             if (vd.number != Globals.values.APP_VERSION && vd.url != "")
             {
-                DialogResult validateResult = MessageBox.Show(this, string.Format(L10n.getL10nStr("NewVerMsg"), vd.number), L10n.getL10nStr("NewVerTitle"), MessageBoxButtons.YesNo);
+                DialogResult validateResult = (DialogResult)Invoke(new Func<DialogResult>(() => MessageBox.Show(this, string.Format(L10n.getL10nStr("NewVerMsg"), vd.number), L10n.getL10nStr("NewVerTitle"), MessageBoxButtons.YesNo)));
                 if (validateResult == DialogResult.Yes)
                 {
                     EvraVexAPI.gotoUrl(vd.changeLog);

@@ -29,9 +29,19 @@ namespace RunWatch.Tests
             File.WriteAllText(Path.Combine(Env.Dir, "updates/RunWatch-16.12.001.zip"), "zip");
             File.Delete(Env.Opened);
             DoWorkEventArgs asked = new DoWorkEventArgs(null);
+            // The check runs on a thread of its own, as the form's background worker runs it once
+            // the form's window is made.
+            login.Handle.ToString();
+            System.Threading.Thread worker = new System.Threading.Thread(() => login.bw_DoWork(login.bw, asked)) { IsBackground = true };
             Env.Run(60,
-                (() => true, () => login.bw_DoWork(login.bw, asked)),
-                (() => Env.MessageBox("16.12.001") != null, () => Env.Click(Env.MessageBox("16.12.001"), "Yes")));
+                (() => true, () => worker.Start()),
+                (() => Env.MessageBox("16.12.001") != null, () =>
+                {
+                    // The dialog the login form owns runs on the form's own thread.
+                    Assert.False(Env.MessageBox("16.12.001").InvokeRequired);
+                    Env.Click(Env.MessageBox("16.12.001"), "Yes");
+                }),
+                (() => !worker.IsAlive, () => { }));
             Assert.True(asked.Cancel);
             Assert.Equal("http://127.0.0.1:" + newer + "/changelog/16.12.001", File.ReadAllText(Env.Opened).Trim());
             for (int i = 0; i < 100 && !(File.Exists("RunWatch-16.12.001.zip") && new FileInfo("RunWatch-16.12.001.zip").Length > 0); i++)
@@ -58,7 +68,11 @@ namespace RunWatch.Tests
             File.WriteAllText(Path.Combine(Env.Dir, "updates/RunWatch-16.12.001.zip"), "zip");
             Env.Run(60,
                 (() => true, () => Env.Call(preference, "btnSync_Click", null, EventArgs.Empty)),
-                (() => Env.MessageBox("16.12.001") != null, () => Env.Click(Env.MessageBox("16.12.001"), "Yes")));
+                (() => Env.MessageBox("16.12.001") != null, () =>
+                {
+                    Assert.False(Env.MessageBox("16.12.001").InvokeRequired);
+                    Env.Click(Env.MessageBox("16.12.001"), "Yes");
+                }));
             for (int i = 0; i < 100 && !(File.Exists("RunWatch-16.12.001.zip") && new FileInfo("RunWatch-16.12.001.zip").Length > 0); i++)
             {
                 System.Threading.Thread.Sleep(100);
