@@ -71,6 +71,8 @@ namespace RunWatch
                 // Skip usbs using for watches
                 if (_otherPorts.Contains(port) || port == "COM1" || port == "COM2")
                     continue;
+                // Named before the probes, so a probe that cannot write recycles this port.
+                _PortName = port;
                 if (connection.connect(port))
                 {
                     // AP mode is tried first; the bootloader probe runs only if the AP probe left
@@ -219,14 +221,12 @@ namespace RunWatch
                     {
                         wait_count += wait_slot;
                         Thread.Sleep(wait_slot);
-                        // The loop stops at a fixed 5500 ms, but the failure check below uses
-                        // waitThreshold, so the two limits can differ.
+                        // The loop stops at a fixed 5500 ms; only a wait that ends with no reply
+                        // is a timeout below.
                         if (wait_count >= 5500)
                             break;
                     }
-                    // A reply that arrives in the last slot still passes this test and is treated
-                    // as a timeout.
-                    if (wait_count >= Globals.values.waitThreshold)
+                    if (_careState == CareState.NONE)
                     {
                         Log.logger.error("[QueryVersionSend] Cannot get the version");
                         connection.setDataReceiver(NoneStateReceiver);
@@ -241,6 +241,7 @@ namespace RunWatch
                     // Recycle the port
                     DeviceController.getInstance().removeWatchDevice(_PortName);
                     UIController.getUIs().unsetDeviceName(_PortName);
+                    unsetCommandLock();
                     return;
                 }
             }
@@ -281,7 +282,7 @@ namespace RunWatch
                         if (wait_count >= Globals.values.waitThreshold)
                             break;
                     }
-                    if (wait_count >= Globals.values.waitThreshold)
+                    if (_careState == CareState.NONE)
                     {
                         Log.logger.error("[QueryVersionSend] Cannot get the version");
                         connection.setDataReceiver(NoneStateReceiver);
@@ -297,6 +298,7 @@ namespace RunWatch
                     // Recycle the port
                     DeviceController.getInstance().removeWatchDevice(_PortName);
                     UIController.getUIs().unsetDeviceName(_PortName);
+                    unsetCommandLock();
                     return;
                 }
             }
@@ -348,10 +350,12 @@ namespace RunWatch
                 _receiveBuff = concatBuffer(_receiveBuff, data);
                 if (_receiveBuff != null)
                 {
+                    // Stray bytes before the reply are dropped, so the check below looks at its
+                    // first three bytes.
+                    while (_receiveBuff.Length > 2 && !((_receiveBuff[0] == 0xF0) && (_receiveBuff[1] == 0x03) && (_receiveBuff[2] == 0x00)))
+                        _receiveBuff = _receiveBuff.Skip(1).ToArray();
                     if (_receiveBuff.Length > 2)
                     {
-                        // When the header does not match, the buffer is not cleared, so later
-                        // bytes are appended after it and this check keeps failing.
                         if ((_receiveBuff[0] == 0xF0) && (_receiveBuff[1] == 0x03) && (_receiveBuff[2] == 0x00))
                         {
                             // Get version

@@ -60,6 +60,7 @@ namespace RunWatch
         private Timer _t702WaitForPeerAckTimer;
         /// <summary>
         /// Up to three resends per packet after the first try; the fourth timeout reports failure.
+        /// An ack starts the count again for the next packet.
         /// </summary>
         private int _N702_MAX = 3;
         private int _n702;
@@ -178,10 +179,10 @@ namespace RunWatch
             handler(this, UartDataReq);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void _t702WaitForPeerAckTimer_onExpiryGenericHandler(Object Sender, EventArgs e)
         {
-            // Post-increment: resends happen while _n702 is 0, 1 and 2, and _n702 is never reset
-            // between packets.
+            // Post-increment: resends happen while _n702 is 0, 1 and 2.
             if (_n702++ < _N702_MAX)
             {
                 _raiseLoggingEventLoggingEvent("RETRANSMISSION : DFU no ack during [" + careDfuState.ToString() + "] state");
@@ -199,6 +200,7 @@ namespace RunWatch
             result(this, e1);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void handleUartInd(Object sender, EventArgs args)
         {
             // 1. Check if the acked pattern is true.
@@ -211,12 +213,11 @@ namespace RunWatch
             int i = 0;
             for (; i < rxBytesLen; ++i)
             {
-                // A mismatched byte resets the match and drops the rest of this read, so an ack
-                // that starts later in the same read is missed.
+                // A mismatched byte resets the match, and may itself start an ack.
                 if (rxBytes[i] != _ACK_PATTERN[_ackedIndex])
                 {
-                    _ackedIndex = 0;
-                    break;
+                    _ackedIndex = rxBytes[i] == _ACK_PATTERN[0] ? 1 : 0;
+                    continue;
                 }
                 ++_ackedIndex;
                 // Any bytes after a completed ack in the same read are ignored.
@@ -237,6 +238,7 @@ namespace RunWatch
             {
                 // Stop timer only when the UART event is really from CARE
                 _t702WaitForPeerAckTimer.Stop();
+                _n702 = 0;
             }
 
             int dataLen;

@@ -154,13 +154,11 @@ namespace RunWatch
 						int zeros = 4 - remainer;
 						_bytesRead += zeros;
 			
-						for (int i = 0; i < zeros; i++) 
-						{
-							buffer[offset + bytesCopied] = (byte)0;
-							bytesCopied++;
-						}
-			
-						break;
+						// The zeros are handed out as one more record, so no packet holds more than
+						// maxLen bytes; the next call copies what does not fit in this one.
+						Array.Clear(_localBuf, 0, zeros);
+						_size = zeros;
+						_localPos = 0;
 					} 
 				}	
 			}
