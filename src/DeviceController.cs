@@ -80,9 +80,8 @@ namespace RunWatch
 
         public void stopSearch()
         {
-            // Cancels only when the worker is not busy; searchDevices never checks
-            // CancellationPending, so the loop does not stop.
-            if (!bwFindDevices.IsBusy)
+            // Cancels a running search; searchDevices ends after the pass it is in.
+            if (bwFindDevices.IsBusy)
             {
                 bwFindDevices.CancelAsync();
             }
@@ -105,9 +104,9 @@ namespace RunWatch
         /* Private methods */
         private void searchDevices(Object sender, DoWorkEventArgs e)
         {
-            // Never exits; while paused it spins without sleeping, because the sleep sits inside
-            // the not-paused branch.
-            while (true)
+            // Runs until stopSearch cancels it; while paused it spins without sleeping, because the
+            // sleep sits inside the not-paused branch.
+            while (!bwFindDevices.CancellationPending)
             {
                 if (!_pause)
                 {

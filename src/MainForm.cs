@@ -92,6 +92,7 @@ namespace RunWatch
             refresh();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void unsetDeviceName(string deviceName)
         {
             comboBox1.Items.Remove(deviceName);

@@ -84,10 +84,10 @@ namespace RunWatch
 
             try
             {
-                // The driver scan runs only when the bundled driverVersion sorts after the version
-                // last recorded in "UpdateDriver"; the comparison is ordinal string order, not
-                // numeric.
-                if (Globals.values.driverVersion.CompareTo(ini.IniReadValue("user", "UpdateDriver")) > 0)
+                // The driver scan runs only when the bundled driverVersion is newer than the version
+                // last recorded in "UpdateDriver", or none is recorded; versions compare by number.
+                string recorded = ini.IniReadValue("user", "UpdateDriver");
+                if (recorded == "" || new Version(Globals.values.driverVersion) > new Version(recorded))
                 {
                     ManagementObjectSearcher s = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPSignedDriver");
                     ManagementObjectCollection c = s.Get();
@@ -103,7 +103,7 @@ namespace RunWatch
                             break;
                         }
                     }
-                    if (OldDrvr.Length > 0 && Globals.values.driverVersion.CompareTo(OldDrvr) > 0)
+                    if (OldDrvr.Length > 0 && new Version(Globals.values.driverVersion) > new Version(OldDrvr))
                     {
                         AskUpdateDriverDialog(false);
                     }

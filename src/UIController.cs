@@ -490,6 +490,7 @@ namespace RunWatch
             // The dialog is shown without an owner, so CenterParent has no parent form to center
             // on.
             DialogResult result = dlg.ShowDialog();
+            dlg.Dispose();
 
             if (result == DialogResult.Yes)
             {

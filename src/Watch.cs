@@ -341,7 +341,7 @@ namespace RunWatch {
                         if (progress1 >= Globals.values.waitThresholdForMemory)
                             break;
                     }
-                    if (progress1 >= Globals.values.waitThreshold)
+                    if (progress1 >= Globals.values.waitThresholdForMemory)
                     {
                         Log.logger.error("[QueryMemorySend] Cannot get the memory information");
                         connection.setDataReceiver(IdleState);
@@ -733,6 +733,7 @@ namespace RunWatch {
                 catch (ThreadAbortException ex)
                 {
                     _receiveBuff = new byte[0];
+                    unsetCommandLock();
                     jumpBack(); //unlock watch
                     _upgradeFail = false;
                     unsetCommandLock();
@@ -1263,6 +1264,9 @@ namespace RunWatch {
                     else
                     {
                         Log.logger.error("[EraseSpecificRecordsSend] Cannot erase specific records and cannot connect to the device");
+                        connection.setDataReceiver(BootloadIdleState);
+                        _watchState = 7;
+                        unsetCommandLock();
                         return;
                     }
                 }
@@ -1578,8 +1582,12 @@ namespace RunWatch {
                 {
                     throw new ConnectionLostException();
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // A firmware file that cannot be read or is shorter than its header says fails
+                    // the upgrade like a lost watch, so it is not reported as done.
+                    Log.logger.error("[UpgradeProcessSend] " + ex.Message);
+                    throw new ConnectionLostException();
                 }
             }
         }

@@ -65,13 +65,18 @@ namespace RunWatch.Tests
             }
         }
 
-        private void Upgrade(params (Func<bool> ready, Action act)[] then)
+        private void StartUpgrade()
         {
             Env.Run(60,
                 (() => Env.MessageBox("Firmware 1.00.20 is available") != null, () => Env.Click(Env.MessageBox("Firmware 1.00.20 is available"), "No")),
                 (() => true, () => Env.Call(main, "btnSetting_Click", null, EventArgs.Empty)),
                 (() => preference.Visible, () => preference.btnUpgrade_Click(null, EventArgs.Empty)),
                 (() => Env.MessageBox("Firmware 1.00.20 is available") != null, () => Env.Click(Env.MessageBox("Firmware 1.00.20 is available"), "Yes")));
+        }
+
+        private void Upgrade(params (Func<bool> ready, Action act)[] then)
+        {
+            StartUpgrade();
             Env.Run(300, then.Concat(new (Func<bool> ready, Action act)[] {
                 (() => msg.syncLab.Text == "The firmware upgrade is done." && msg.btnBack.Visible, () => { }) }).ToArray());
         }
@@ -132,6 +137,28 @@ namespace RunWatch.Tests
                 (() => Env.MessageBox("will be tried again") != null, () => Process.Start("kill", "-CONT " + watch.Id).WaitForExit()),
                 (() => true, () => System.Threading.Thread.Sleep(2000)),
                 (() => true, () => Env.Click(Env.MessageBox("will be tried again"), "OK")) });
+        }
+
+        [Fact]
+        public void AFirmwareFileShorterThanItsHeaderSaysFailsTheUpgrade()
+        {
+            byte[] first, second;
+            byte[] file = Firmware(out first, out second);
+            Directory.CreateDirectory(Path.Combine(Env.Dir, "firmware"));
+            File.WriteAllBytes(Path.Combine(Env.Dir, "firmware/GW770-1.00.20.bin"), file.Take(file.Length - 100).ToArray());
+            Process watch = WatchTests.Found(main, "--version 1.00.18");
+            try
+            {
+                Env.Login("runner@example.com", "secret", (() => Env.Open<MainForm>() != null, () => { }));
+                StartUpgrade();
+                Env.Run(300, (() => Env.MessageBox("will be tried again") != null || msg.syncLab.Text == "The firmware upgrade is done.", () => { }));
+                Assert.NotNull(Env.MessageBox("will be tried again"));
+            }
+            finally
+            {
+                // The search stays paused while the upgrade waits for its tries to be answered.
+                Env.Stop(watch);
+            }
         }
 
         [Fact]

@@ -38,7 +38,8 @@ namespace RunWatch.Tests
         public void SecondStartSkipsTheLanguageDialogAndShowsTheChosenLanguage()
         {
             Env.Init();
-            WriteSysinfo("[user]\r\nlanguage=ja-jp\r\nUpdateDriver=" + Globals.values.driverVersion + "\r\n");
+            // A driver version recorded that is newer than the bundled one asks nothing either.
+            WriteSysinfo("[user]\r\nlanguage=ja-jp\r\nUpdateDriver=10.0.0.0\r\n");
             SelectDeviceForm splash = new SelectDeviceForm();
             ChoiceDeviceDialog chooser = null;
             Env.Run(60,

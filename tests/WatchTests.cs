@@ -77,6 +77,9 @@ namespace RunWatch.Tests
             }
             Env.Run(30, (() => !main.comboBox1.Items.Contains(PORT), () => { }));
             Assert.Equal("", Env.Field<Label>(main, "labMemory").Text);
+            // The close buttons stop the running search.
+            DeviceController.getInstance().stopSearch();
+            Env.Run(30, (() => !Env.Field<System.ComponentModel.BackgroundWorker>(DeviceController.getInstance(), "bwFindDevices").IsBusy, () => { }));
         }
 
         [Fact]
