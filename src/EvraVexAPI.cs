@@ -46,7 +46,7 @@ namespace RunWatch
             try
             {
                 string result = httpWebR.GetResponse(isSchema);
-                if (httpWebR.httpStatusCode2 == HttpStatusCode.OK && result != "") return true;
+                if (httpWebR.httpStatusCode == HttpStatusCode.OK && result != "") return true;
             }
             catch (Exception)
             {
@@ -72,7 +72,7 @@ namespace RunWatch
             try
             {
                 string result = httpWebR.GetResponse(isSchema);
-                if (httpWebR.httpStatusCode2 == HttpStatusCode.OK)
+                if (httpWebR.httpStatusCode == HttpStatusCode.OK)
                 {
                     if (result != "")
                     {
@@ -85,19 +85,19 @@ namespace RunWatch
                     }
                     Log.logger.info("HttpStaosCode 200 ,Get Resonse [Url] : " + url + " [Res] : " + result); 
                 }
-                else if (httpWebR.httpStatusCode2 == HttpStatusCode.Forbidden)
+                else if (httpWebR.httpStatusCode == HttpStatusCode.Forbidden)
                 {
                     MessageBox.Show(L10n.getL10nStr("Login403"));
                 }
-                else if (httpWebR.httpStatusCode2 == HttpStatusCode.Unauthorized)
+                else if (httpWebR.httpStatusCode == HttpStatusCode.Unauthorized)
                 {
                     MessageBox.Show(L10n.getL10nStr("Login401"));
                 }
-                else if (httpWebR.httpStatusCode2 == HttpStatusCode.BadRequest)
+                else if (httpWebR.httpStatusCode == HttpStatusCode.BadRequest)
                 {
                     MessageBox.Show(L10n.getL10nStr("Login400").ToString());
                 }
-                Log.logger.error("HttpInfo [Url] : " + url + " [StatusCode] : " + httpWebR.httpStatusCode2);
+                Log.logger.error("HttpInfo [Url] : " + url + " [StatusCode] : " + httpWebR.httpStatusCode);
             }
             catch (System.TimeoutException)
             {
@@ -128,7 +128,7 @@ namespace RunWatch
             try
             {
                 string result = httpWebR.GetResponse(isSchema);
-                if (httpWebR.httpStatusCode2 == HttpStatusCode.OK)
+                if (httpWebR.httpStatusCode == HttpStatusCode.OK)
                 {
                     if (result != "")
                     {
@@ -140,19 +140,19 @@ namespace RunWatch
                     }
                     Log.logger.info("HttpStaosCode 200 ,Get Resonse [Url] : " + url + " [Res] : " + result);
                 }
-                else if (httpWebR.httpStatusCode2 == HttpStatusCode.Forbidden)
+                else if (httpWebR.httpStatusCode == HttpStatusCode.Forbidden)
                 {
                     MessageBox.Show(L10n.getL10nStr("Login403"));
                 }
-                else if (httpWebR.httpStatusCode2 == HttpStatusCode.Unauthorized)
+                else if (httpWebR.httpStatusCode == HttpStatusCode.Unauthorized)
                 {
                     MessageBox.Show(L10n.getL10nStr("Login401"));
                 }
-                else if (httpWebR.httpStatusCode2 == HttpStatusCode.BadRequest)
+                else if (httpWebR.httpStatusCode == HttpStatusCode.BadRequest)
                 {
                     MessageBox.Show(L10n.getL10nStr("Login400").ToString());
                 }
-                Log.logger.error("HttpInfo [Url] : " + url + " [StatusCode] : " + httpWebR.httpStatusCode2);
+                Log.logger.error("HttpInfo [Url] : " + url + " [StatusCode] : " + httpWebR.httpStatusCode);
             }
             catch (System.TimeoutException)
             {
@@ -193,18 +193,17 @@ namespace RunWatch
         
         public void ToEvraVex(string url = "")
         {
-            string _evraVexServer = this.runServer;
             if (url == "")
-                url = _evraVexServer;
+                url = this.runServer;
             gotoUrl(url);
         }
 
         public void UploadInit()
         {
-            string _wocketFile = Globals.values.OUPUT_FILE;
-            if (System.IO.File.Exists(_wocketFile))
+            string outputFile = Globals.values.OUPUT_FILE;
+            if (System.IO.File.Exists(outputFile))
             {
-                System.IO.FileInfo upFile = new System.IO.FileInfo(_wocketFile);
+                System.IO.FileInfo upFile = new System.IO.FileInfo(outputFile);
                 if (upFile.Length != Globals.values.FLASH_MEMORY_SIZE)
                 {
                     UIController.getUIs().showMessage(UIController.getUIs().msgFormUI, L10n.getL10nStr("DownlogRetry"), L10n.getL10nStr("ProductionName"));
@@ -250,8 +249,8 @@ namespace RunWatch
 
         public void Upload(ref ProgressBar PG)
         {
-            string _wocketFile = Globals.values.OUPUT_FILE;
-            FileInfo upFile = new System.IO.FileInfo(_wocketFile);
+            string outputFile = Globals.values.OUPUT_FILE;
+            FileInfo upFile = new System.IO.FileInfo(outputFile);
             Globals.functions.Compress(upFile);
 
             MyWebRequest httpWebR = new MyWebRequest();
@@ -277,9 +276,7 @@ namespace RunWatch
             string result = httpWebR.GetResponse(false);
             if (result != "")
             {
-                FwVersionData fwData = new FwVersionData();
-
-                fwData = JsonConvert.DeserializeObject<FwVersionData>(result);
+                FwVersionData fwData = JsonConvert.DeserializeObject<FwVersionData>(result);
                 return fwData;
             }
             else
@@ -305,14 +302,14 @@ namespace RunWatch
        
         public void DownloadURL(string url)
         {
-            Process iexplore = new Process
+            Process autoUpdate = new Process
             {
                 StartInfo = {
                     FileName = "AutoUpdate.exe",
                     Arguments = System.Net.WebUtility.HtmlEncode(url)
                 }
             };
-            iexplore.Start();
+            autoUpdate.Start();
             Application.Exit();
         }
 
@@ -335,7 +332,7 @@ namespace RunWatch
                     }
                     else {
                         if(model != 1){
-                            MessageBox.Show(String.Format(L10n.getL10nStr("LastVersion"), @version.number));
+                            MessageBox.Show(String.Format(L10n.getL10nStr("LastVersion"), version.number));
                         }
                          
                     }

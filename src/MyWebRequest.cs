@@ -28,7 +28,7 @@ namespace RunWatch
     {
         private HttpWebRequest request;
         private Stream dataStream;
-        public HttpStatusCode httpStatusCode2;
+        public HttpStatusCode httpStatusCode;
         private String status;
         public String Status
         {
@@ -113,8 +113,7 @@ namespace RunWatch
             try
             {
                 this.request.Proxy = null;
-                string postData = data;
-                byte[] byteData = Encoding.UTF8.GetBytes(postData);
+                byte[] byteData = Encoding.UTF8.GetBytes(data);
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.ContentLength = byteData.Length;
 
@@ -128,7 +127,7 @@ namespace RunWatch
             }
         }
         /// <summary>
-        /// Statuses 400, 401, 403, 404 and 500 are recorded in httpStatusCode2 and return an empty
+        /// Statuses 400, 401, 403, 404 and 500 are recorded in httpStatusCode and return an empty
         /// string; only 404 and 500 also show a message. Other statuses return the body. A null
         /// response, as with a failed connection, lands in the catch and shows the timeout message.
         /// </summary>
@@ -143,28 +142,28 @@ namespace RunWatch
                 reader.Close();
                 if (webResponse.ToString().Contains("400") || webResponse.StatusCode == HttpStatusCode.BadRequest)
                 {
-                    httpStatusCode2 = HttpStatusCode.BadRequest;
+                    httpStatusCode = HttpStatusCode.BadRequest;
                     return "";
                 }
                 if (webResponse.ToString().Contains("403") || webResponse.StatusCode == HttpStatusCode.Forbidden)
                 {
-                    httpStatusCode2 = HttpStatusCode.Forbidden;
+                    httpStatusCode = HttpStatusCode.Forbidden;
                     return "";
                 }
                 if (webResponse.ToString().Contains("401") || webResponse.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    httpStatusCode2 = HttpStatusCode.Unauthorized;
+                    httpStatusCode = HttpStatusCode.Unauthorized;
                     return "";
                 }
                 if (webResponse.ToString().Contains("404") || webResponse.StatusCode == HttpStatusCode.NotFound)
                 {
-                    httpStatusCode2 = HttpStatusCode.NotFound;
+                    httpStatusCode = HttpStatusCode.NotFound;
                     MessageBox.Show(webResponse.StatusCode.ToString());
                     return "";
                 }
                 if (webResponse.ToString().Contains("500") || webResponse.StatusCode == HttpStatusCode.InternalServerError)
                 {
-                    httpStatusCode2 = HttpStatusCode.InternalServerError;
+                    httpStatusCode = HttpStatusCode.InternalServerError;
                     MessageBox.Show(webResponse.StatusCode.ToString());
                     return "";
                 }
@@ -193,9 +192,7 @@ namespace RunWatch
                     {
                         if (flag)
                         {
-                            string cookie;
-                            cookie = "";
-                            cookie = response.Headers.Get("Set-Cookie");
+                            string cookie = response.Headers.Get("Set-Cookie");
                             // Set-Cookie may hold several cookies joined by commas, and only the
                             // last cookie is kept. Example: "a=1; path=/,b=2; path=/" stores "b=2;
                             // path=/". Only a comma followed by a name and "=" starts a cookie, so
@@ -208,7 +205,7 @@ namespace RunWatch
                             }
                         }
 
-                        httpStatusCode2 = HttpStatusCode.OK;
+                        httpStatusCode = HttpStatusCode.OK;
                         dataStream = response.GetResponseStream();
                         StreamReader reader = new StreamReader(dataStream);
                         string responseFromServer = reader.ReadToEnd();
@@ -257,10 +254,10 @@ namespace RunWatch
             rPG = PG;
 
             ServicePointManager.ServerCertificateValidationCallback =
-            (object param0, System.Security.Cryptography.X509Certificates.X509Certificate param1,
-            System.Security.Cryptography.X509Certificates.X509Chain param2, System.Net.Security.SslPolicyErrors param3) =>
+            (object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate,
+            System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors) =>
             {
-                return param3 == System.Net.Security.SslPolicyErrors.None;
+                return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
             };
 
             // The boundary is the current tick count in hex, which makes a clash with file content
@@ -358,7 +355,7 @@ namespace RunWatch
                 Log.logger.info("Response [httpStatusCode] " + WebResp.StatusCode);
                 if (WebResp.StatusCode == HttpStatusCode.OK)
                 {
-                    httpStatusCode2 = HttpStatusCode.OK;
+                    httpStatusCode = HttpStatusCode.OK;
                     Stream Answer = WebResp.GetResponseStream();
                     StreamReader _Answer = new StreamReader(Answer);
                     responseFromServer = _Answer.ReadToEnd();
