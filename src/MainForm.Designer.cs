@@ -49,7 +49,7 @@ namespace RunWatch
             btnJump.Name = "btnJump";
             btnJump.TabStop = false;
             btnJump.UseVisualStyleBackColor = true;
-            btnJump.Click += button1_Click;
+            btnJump.Click += btnJump_Click;
             // 
             // btnDeleteAll
             // 
@@ -217,7 +217,7 @@ namespace RunWatch
             Name = "MainForm";
             TransparencyKey = Color.Black;
             FormClosed += MainForm_FormClosed;
-            Load += MainForm_Load_1;
+            Load += MainForm_Load;
             ((ISupportInitialize)pictureBox3).EndInit();
             ((ISupportInitialize)pictureBox2).EndInit();
             ((ISupportInitialize)btnSetting).EndInit();

@@ -38,7 +38,7 @@ namespace RunWatch
             _deviceUsage = -1;
         }
 
-        private void MainForm_Load_1(object sender, EventArgs e)
+        private void MainForm_Load(object sender, EventArgs e)
         {
             ShowInTaskbar = true;
             // Device callbacks update this form from worker threads, and this turns off the
@@ -101,7 +101,7 @@ namespace RunWatch
             // "no device" state.
             if (DeviceController.getInstance().getWatchPortList().Count != 0)
             {
-                _deviceName = DeviceController.getInstance().getWatchPortList().Last<string>();
+                _deviceName = DeviceController.getInstance().getWatchPortList().Last();
                 comboBox1.SelectedIndex = comboBox1.Items.IndexOf(_deviceName);
                 _deviceType = DeviceController.getInstance().getWatchDevice(_deviceName).getWatchType();
                 _deviceVersion = DeviceController.getInstance().getWatchDevice(_deviceName).getWatchVersion();
@@ -155,20 +155,19 @@ namespace RunWatch
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetMemoryProgressImage()
         {
-            var box = pictureBox2;
             var color = new Color();
-            var p = 0;
-            var num = 232;
-            var num2 = 0;
-            var num3 = (num + p) / 100.0;
+            var margin = 0;
+            var fullWidth = 232;
+            var width = 0;
+            var pixelsPerPercent = (fullWidth + margin) / 100.0;
             // A negative usage means no watch is selected: the bar is reset to its full 232-pixel
             // width in white and the percentage text is cleared.
             if (_deviceUsage < 0)
             {
-                if (box != null)
+                if (pictureBox2 != null)
                 {
-                    box.BackColor = Color.White;
-                    box.Width = num + p;
+                    pictureBox2.BackColor = Color.White;
+                    pictureBox2.Width = fullWidth + margin;
                     labMemory.Text = "";
                 }
                 return;
@@ -176,19 +175,19 @@ namespace RunWatch
             // The bar is 232 pixels wide, so each percent is 2.32 pixels, plus one extra step so
             // that 0 % still shows a sliver. For example, 50 % gives (int)(116 + 2.32) = 118
             // pixels, and 0 % gives 2 pixels.
-            var x = (int)(num3 * _deviceUsage + num3);
+            var x = (int)(pixelsPerPercent * _deviceUsage + pixelsPerPercent);
             // 100 % would come to 234 pixels, so the width is capped at the full 232.
-            if (x > num + p)
+            if (x > fullWidth + margin)
             {
-                x = num + p;
+                x = fullWidth + margin;
             }
-            if (x - p > 0)
+            if (x - margin > 0)
             {
-                num2 = x - p;
+                width = x - margin;
             }
             else
             {
-                num2 = x;
+                width = x;
             }
             // Up to 50 % is green, 51 to 70 % is amber, and above 70 % is red. The 50 in the
             // second test never matters because the first branch already takes it.
@@ -204,17 +203,15 @@ namespace RunWatch
             {
                 color = Color.FromArgb(210, 10, 10);
             }
-            box.Width = num2;
-            box.BackColor = color;
+            pictureBox2.Width = width;
+            pictureBox2.BackColor = color;
 
             labMemory.Text = _deviceUsage + " % ";
         }
 
         public void SetImageButton()
         {
-            var pic = pictureBox1;
-            var img = Properties.Resources.X;
-            pic.BackgroundImage = img;
+            pictureBox1.BackgroundImage = Properties.Resources.X;
             UIController.getUIs().AddPicEvent(pictureBox1, Properties.Resources.X_on, Properties.Resources.X, Properties.Resources.X_down, Properties.Resources.X_on);
             pictureBox4.BackgroundImage = Properties.Resources.LabMsg;
             btnSetting.BackgroundImage = Properties.Resources.P_preference;
@@ -261,9 +258,7 @@ namespace RunWatch
             btnDeleteAll_2.BackgroundImage = Properties.Resources.P_Disdelete;
             btnDeleteAll_2.BringToFront();
             btnSync.BackgroundImage = Properties.Resources.P_import_data_off;
-            var preferenceFormUI = UIController.getUIs().preferenceFormUI;
-            var img = Properties.Resources.P_Updata_Gowatch_off;
-            preferenceFormUI.picUpdateFW.BackgroundImage = img;
+            UIController.getUIs().preferenceFormUI.picUpdateFW.BackgroundImage = Properties.Resources.P_Updata_Gowatch_off;
             btnSync.Enabled = false;
             btnDeleteAll.Enabled = false;
             btnDeleteAll.Visible = false;
@@ -341,10 +336,10 @@ namespace RunWatch
             btnDeleteAll.Visible = false;
             btnDeleteAll_2.Visible = true;
             btnDeleteAll_2.BringToFront();
-            int num = UIController.getUIs().showConfirmMessage(UIController.getUIs().mainFormUI, L10n.getL10nStr("DeleteAllRecordConfirm"), L10n.getL10nStr("ProductionName"));
+            int result = UIController.getUIs().showConfirmMessage(UIController.getUIs().mainFormUI, L10n.getL10nStr("DeleteAllRecordConfirm"), L10n.getL10nStr("ProductionName"));
             // showConfirmMessage returns 1 only when the user confirms. Any other result just
             // restores the buttons.
-            if (num == 1)
+            if (result == 1)
             {
                 var watchDevice = DeviceController.getInstance().getWatchDevice(_deviceName);
                 if (watchDevice != null)
@@ -353,13 +348,13 @@ namespace RunWatch
                     // resumed on both the success and failure paths.
                     DeviceController.getInstance().pauseSearch();
                     watchDevice.queryDevInfo();
-                    bool flag = watchDevice.eraseMemory();
+                    bool erased = watchDevice.eraseMemory();
                     // Re-reading the memory info after the erase lets the usage bar reflect the
                     // emptied memory.
                     watchDevice.queryMemoryInfo();
                     // A failed erase, or a name cleared meanwhile by unsetDeviceName, is reported
                     // as the device not being found.
-                    if (_deviceName != "" && false != flag)
+                    if (_deviceName != "" && erased)
                     {
                         SetSyncButton();
                         UIController.getUIs().showMessage(UIController.getUIs().mainFormUI, L10n.getL10nStr("DeleteAllRecord"), L10n.getL10nStr("ProductionName"));
@@ -409,7 +404,7 @@ namespace RunWatch
             Cursor = Cursors.Default;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnJump_Click(object sender, EventArgs e)
         {
             DeviceController.getInstance().getWatchDevice(_deviceName).jumpBack();
         }

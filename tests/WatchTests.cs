@@ -154,7 +154,7 @@ namespace RunWatch.Tests
             {
                 Watch device = DeviceController.getInstance().getWatchDevice(PORT);
                 Assert.Equal("reUpgrade", device.getWatchVersion());
-                Env.Call(main, "button1_Click", null, EventArgs.Empty);
+                Env.Call(main, "btnJump_Click", null, EventArgs.Empty);
                 device.queryDevInfo();
                 Assert.Equal("1.00.19", device.getWatchVersion());
             }
