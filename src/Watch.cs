@@ -30,8 +30,8 @@ namespace RunWatch {
         private bool _upgradeFail;
         private Thread _watchBackground;
         private volatile int _watchState;
-        private UInt32 _dryRunCheck1;
-        private UInt32 _dryRunCheck2;
+        private UInt32 _dryRunSum;
+        private UInt32 _dryRunChecksum;
 
         public Watch(List<string> otherPorts)
         {
@@ -159,7 +159,7 @@ namespace RunWatch {
             foreach (char cm in ptrs)
             {
                 if (cm != '*')
-                    cs = cs ^ (int)cm;
+                    cs = cs ^ cm;
             }
             return cs;
         }
@@ -290,15 +290,15 @@ namespace RunWatch {
                 setCommandLock();
                 if (connection.writeData(Encoding.Default.GetBytes(cmd), 0, cmd.Length, 0) == 1)
                 {
-                    int progress1 = 0;
+                    int waited = 0;
                     while (_watchState == 2)
                     {
-                        progress1 += queryInterval;
+                        waited += queryInterval;
                         Thread.Sleep(queryInterval);
-                        if (progress1 >= Globals.values.waitThreshold)
+                        if (waited >= Globals.values.waitThreshold)
                             break;
                     }
-                    if (progress1 >= Globals.values.waitThreshold)
+                    if (waited >= Globals.values.waitThreshold)
                     {
                         Log.logger.error("[QueryVersionSend] Cannot get the version");
                         connection.setDataReceiver(IdleState);
@@ -333,15 +333,15 @@ namespace RunWatch {
                 setCommandLock();
                 if (connection.writeData(Encoding.Default.GetBytes(cmd), 0, cmd.Length, 0) == 1)
                 {
-                    int progress1 = 0;
+                    int waited = 0;
                     while (_watchState == 3)
                     {
-                        progress1 += queryInterval;
+                        waited += queryInterval;
                         Thread.Sleep(queryInterval);
-                        if (progress1 >= Globals.values.waitThresholdForMemory)
+                        if (waited >= Globals.values.waitThresholdForMemory)
                             break;
                     }
-                    if (progress1 >= Globals.values.waitThresholdForMemory)
+                    if (waited >= Globals.values.waitThresholdForMemory)
                     {
                         Log.logger.error("[QueryMemorySend] Cannot get the memory information");
                         connection.setDataReceiver(IdleState);
@@ -377,15 +377,15 @@ namespace RunWatch {
                 setCommandLock();
                 if (connection.writeData(Encoding.Default.GetBytes(cmd), 0, cmd.Length, 0) == 1)
                 {
-                    int progress1 = 0;
+                    int waited = 0;
                     while (_watchState == 13)
                     {
-                        progress1 += queryInterval;
+                        waited += queryInterval;
                         Thread.Sleep(queryInterval);
-                        if (progress1 >= Globals.values.eraseThreshold)
+                        if (waited >= Globals.values.eraseThreshold)
                             break;
                     }
-                    if (progress1 >= Globals.values.eraseThreshold)
+                    if (waited >= Globals.values.eraseThreshold)
                     {
                         Log.logger.error("[EraseSend] Cannot erase the data in memory");
                         connection.setDataReceiver(IdleState);
@@ -486,15 +486,15 @@ namespace RunWatch {
             _receiveBuff = new byte[0];
             if (connection.writeData(new byte[] { 0xA0, 0x0A, 0x50, 0x05 }, 0, 4, 0) == 1)
             {
-                int progress1 = 0;
+                int waited = 0;
                 while (_watchState == 4)
                 {
-                    progress1 += queryInterval;
+                    waited += queryInterval;
                     Thread.Sleep(queryInterval);
-                    if (progress1 >= Globals.values.waitThreshold)
+                    if (waited >= Globals.values.waitThreshold)
                         break;
                 }
-                if (progress1 >= Globals.values.waitThreshold)
+                if (waited >= Globals.values.waitThreshold)
                 {
                     return false;
                 }
@@ -516,15 +516,15 @@ namespace RunWatch {
                     _receiveBuff = new byte[0];
                     if (connection.writeData(new byte[] { 0xA8, 0, 20, 0, 8, 1, 0, 0, 0 }, 0, 9, 0) == 1)
                     {
-                        int progress1 = 0;
+                        int waited = 0;
                         while (_watchState == 5)
                         {
-                            progress1 += queryInterval;
+                            waited += queryInterval;
                             Thread.Sleep(queryInterval);
-                            if (progress1 >= Globals.values.waitThreshold)
+                            if (waited >= Globals.values.waitThreshold)
                                 break;
                         }
-                        if (progress1 >= Globals.values.waitThreshold)
+                        if (waited >= Globals.values.waitThreshold)
                         {
                             Log.logger.error("[JumpBackSend] Cannot jump back since timeout");
                             connection.setDataReceiver(BootloadIdleState);
@@ -598,13 +598,13 @@ namespace RunWatch {
                     downloadProcess();
                     Globals.values.uploadSuccess = -1;
                     ServerController.servers.evravexServer.UploadInit();
-                    int progress1 = 0;
+                    int waited = 0;
                     int queryInterval = Globals.values.sleepWhenProcess;
                     while (Globals.values.uploadSuccess == -1)
                     {
-                        progress1 += queryInterval;
+                        waited += queryInterval;
                         Thread.Sleep(queryInterval);
-                        if (progress1 >= Globals.values.uploadThreshold)
+                        if (waited >= Globals.values.uploadThreshold)
                             break;
                     }
 
@@ -786,15 +786,15 @@ namespace RunWatch {
                         setCommandLock();
                         if (connection.writeData(_ackValue, 0, _ackValue.Length, 0) == 1)
                         {
-                            int progress1 = 0;
+                            int waited = 0;
                             while (checkCommandLock())
                             {
-                                progress1 += queryInterval;
+                                waited += queryInterval;
                                 Thread.Sleep(queryInterval);
-                                if (progress1 >= Globals.values.waitThreshold)
+                                if (waited >= Globals.values.waitThreshold)
                                     break;
                             }
-                            if (progress1 < Globals.values.waitThreshold)
+                            if (waited < Globals.values.waitThreshold)
                                 break;
 
                             retry++;
@@ -844,15 +844,15 @@ namespace RunWatch {
                         setCommandLock();
                         if (connection.writeData(_ackValue, 0, _ackValue.Length, 0) == 1)
                         {
-                            int progress1 = 0;
+                            int waited = 0;
                             while (checkCommandLock())
                             {
-                                progress1 += queryInterval;
+                                waited += queryInterval;
                                 Thread.Sleep(queryInterval);
-                                if (progress1 >= Globals.values.waitThreshold)
+                                if (waited >= Globals.values.waitThreshold)
                                     break;
                             }
-                            if (progress1 < Globals.values.waitThreshold)
+                            if (waited < Globals.values.waitThreshold)
                                 break;
 
                             retry++;
@@ -915,15 +915,15 @@ namespace RunWatch {
                     setCommandLock();
                     if (connection.writeData(cmd, 0, cmd.Length, 0) == 1)
                     {
-                        int progress1 = 0;
+                        int waited = 0;
                         while (checkCommandLock())
                         {
-                            progress1 += queryInterval;
+                            waited += queryInterval;
                             Thread.Sleep(queryInterval);
-                            if (progress1 >= Globals.values.waitThreshold)
+                            if (waited >= Globals.values.waitThreshold)
                                 break;
                         }
-                        if (progress1 < Globals.values.waitThreshold)
+                        if (waited < Globals.values.waitThreshold)
                             break;
 
                         retry++;
@@ -982,15 +982,15 @@ namespace RunWatch {
                     setCommandLock();
                     if (connection.writeData(cmd, 0, cmd.Length, 0) == 1)
                     {
-                        int progress1 = 0;
+                        int waited = 0;
                         while (checkCommandLock())
                         {
-                            progress1 += queryInterval;
+                            waited += queryInterval;
                             Thread.Sleep(queryInterval);
-                            if (progress1 >= Globals.values.waitThreshold)
+                            if (waited >= Globals.values.waitThreshold)
                                 break;
                         }
-                        if (progress1 < Globals.values.waitThreshold)
+                        if (waited < Globals.values.waitThreshold)
                             break;
 
                         retry++;
@@ -1060,15 +1060,15 @@ namespace RunWatch {
                         setCommandLock();
                         if (connection.writeData(_ackValue, 0, _ackValue.Length, 0) == 1)
                         {
-                            int progress1 = 0;
+                            int waited = 0;
                             while (checkCommandLock())
                             {
-                                progress1 += queryInterval;
+                                waited += queryInterval;
                                 Thread.Sleep(queryInterval);
-                                if (progress1 >= Globals.values.waitThreshold)
+                                if (waited >= Globals.values.waitThreshold)
                                     break;
                             }
-                            if (progress1 < Globals.values.waitThreshold)
+                            if (waited < Globals.values.waitThreshold)
                                 break;
 
                             retry++;
@@ -1117,15 +1117,15 @@ namespace RunWatch {
                         setCommandLock();
                         if (connection.writeData(cmd, 0, cmd.Length, 0) == 1)
                         {
-                            int progress1 = 0;
+                            int waited = 0;
                             while (checkCommandLock())
                             {
-                                progress1 += queryInterval;
+                                waited += queryInterval;
                                 Thread.Sleep(queryInterval);
-                                if (progress1 >= Globals.values.waitThreshold)
+                                if (waited >= Globals.values.waitThreshold)
                                     break;
                             }
-                            if (progress1 < Globals.values.waitThreshold)
+                            if (waited < Globals.values.waitThreshold)
                                 break;
 
                             retry++;
@@ -1156,7 +1156,7 @@ namespace RunWatch {
                             Thread.Sleep(Globals.values.sleepWhenRetry);
                         }
                     }
-                    if (_dryRunCheck1 != _dryRunCheck2)
+                    if (_dryRunSum != _dryRunChecksum)
                     {
                         dryRunError++;
                         if (dryRunError >= Globals.values.retryThreshold) {
@@ -1214,8 +1214,7 @@ namespace RunWatch {
             }
             for (int i = 0; i < Globals.values.MaxNumRecords; i++)
             {
-                byte[] accessFlag = new byte[1];
-                accessFlag = Globals.functions.ReadBytes(Globals.values.OUPUT_FILE, 16 + mcuFlagStart + i * 48, 1);
+                byte[] accessFlag = Globals.functions.ReadBytes(Globals.values.OUPUT_FILE, 16 + mcuFlagStart + i * 48, 1);
                 if (accessFlag[0] == 0x55)
                 {
                     RecordIndex[numberOfRecord++] = (byte)(i + 1);
@@ -1244,15 +1243,15 @@ namespace RunWatch {
                     setCommandLock();
                     if (connection.writeData(_ackValue, 0, _ackValue.Length, 0) == 1)
                     {
-                        int progress1 = 0;
+                        int waited = 0;
                         while (_watchState == 19)
                         {
-                            progress1 += queryInterval;
+                            waited += queryInterval;
                             Thread.Sleep(queryInterval);
-                            if (progress1 >= Globals.values.waitThreshold)
+                            if (waited >= Globals.values.waitThreshold)
                                 break;
                         }
-                        if (progress1 >= Globals.values.waitThreshold)
+                        if (waited >= Globals.values.waitThreshold)
                         {
                             Log.logger.error("[EraseSpecificRecordsSend] Cannot erase specific records");
                             connection.setDataReceiver(BootloadIdleState);
@@ -1307,15 +1306,15 @@ namespace RunWatch {
                         setCommandLock();
                         if (connection.writeData(_ackValue, 0, _ackValue.Length, 0) == 1)
                         {
-                            int progress1 = 0;
+                            int waited = 0;
                             while (checkCommandLock())
                             {
-                                progress1 += queryInterval;
+                                waited += queryInterval;
                                 Thread.Sleep(queryInterval);
-                                if (progress1 >= Globals.values.waitThreshold)
+                                if (waited >= Globals.values.waitThreshold)
                                     break;
                             }
-                            if (progress1 < Globals.values.waitThreshold)
+                            if (waited < Globals.values.waitThreshold)
                                 break;
 
                             retry++;
@@ -1360,15 +1359,15 @@ namespace RunWatch {
                         setCommandLock();
                         if (connection.writeData(_ackValue, 0, _ackValue.Length, 0) == 1)
                         {
-                            int progress1 = 0;
+                            int waited = 0;
                             while (checkCommandLock())
                             {
-                                progress1 += queryInterval;
+                                waited += queryInterval;
                                 Thread.Sleep(queryInterval);
-                                if (progress1 >= Globals.values.waitThreshold)
+                                if (waited >= Globals.values.waitThreshold)
                                     break;
                             }
-                            if (progress1 < Globals.values.waitThreshold)
+                            if (waited < Globals.values.waitThreshold)
                                 break;
 
                             retry++;
@@ -1433,12 +1432,12 @@ namespace RunWatch {
                         for (int i = 0; i < blockSize; i++)
                         {   // Compute total length
                             Buffer.BlockCopy(bin, Globals.values.headerPageSize + 4 + i * 4, buff, 0, 4);
-                            int fPtr1 = BitConverter.ToInt32(buff, 0);
-                            Buffer.BlockCopy(bin, fPtr1, buff, 0, 4);
-                            UInt32 address2 = BitConverter.ToUInt32(buff, 0);
-                            if (address2 == 0x00)
+                            int blockPtr = BitConverter.ToInt32(buff, 0);
+                            Buffer.BlockCopy(bin, blockPtr, buff, 0, 4);
+                            UInt32 blockAddress = BitConverter.ToUInt32(buff, 0);
+                            if (blockAddress == 0x00)
                                 counter = counter - 0x10 - 0x80;
-                            else if (address2 == 0x40000 || address2 == 0x8000000)
+                            else if (blockAddress == 0x40000 || blockAddress == 0x8000000)
                                 counter = counter - 0x10;
                             Buffer.BlockCopy(bin, 4 + i * 4, buff, 0, 4);
                             counter = counter + BitConverter.ToInt32(buff, 0);
@@ -1453,10 +1452,10 @@ namespace RunWatch {
                             length = fPtr + BitConverter.ToInt32(buff, 0);
                             Buffer.BlockCopy(bin, fPtr, buff, 0, 4);
                             UInt32 address = BitConverter.ToUInt32(buff, 0);
-                            int fPtr2 = fPtr;
+                            int dataPtr = fPtr;
                             if (address == 0x8000000 || address == 0x40000 || address == 0x00)
                             {
-                                fPtr2 = fPtr2 + 0x10;
+                                dataPtr = dataPtr + 0x10;
                                 length += 0x10;
                                 if(address == 0x00)
                                     length -= 0x10 + 0x80;
@@ -1465,13 +1464,13 @@ namespace RunWatch {
                             }
                             writeProcSize = Globals.values.writeProcSize;
                             int j = 0;
-                            for (j = fPtr2; j < length - writeProcSize; j += writeProcSize)
+                            for (j = dataPtr; j < length - writeProcSize; j += writeProcSize)
                             {
                                 writeProcSize = Globals.values.writeProcSize;
                                 _ackSize = writeProcSize + 9;
                                 _ackValue = new byte[_ackSize];
                                 _ackValue[0] = 0xA1;
-                                Buffer.BlockCopy(BitConverter.GetBytes(address+(j-fPtr2)), 0, _ackValue, 1, 4);
+                                Buffer.BlockCopy(BitConverter.GetBytes(address+(j-dataPtr)), 0, _ackValue, 1, 4);
                                 Buffer.BlockCopy(BitConverter.GetBytes(writeProcSize), 0, _ackValue, 5, 4);
                                 Buffer.BlockCopy(bin, j, _ackValue, 9, writeProcSize);
                                 int retry = 0;
@@ -1481,15 +1480,15 @@ namespace RunWatch {
                                     setCommandLock();
                                     if (connection.writeData(_ackValue, 0, _ackValue.Length, 0) == 1)
                                     {
-                                        int progress1 = 0;
+                                        int waited = 0;
                                         while (checkCommandLock())
                                         {
-                                            progress1 += queryInterval;
+                                            waited += queryInterval;
                                             Thread.Sleep(queryInterval);
-                                            if (progress1 >= Globals.values.waitThreshold)
+                                            if (waited >= Globals.values.waitThreshold)
                                                 break;
                                         }
-                                        if (progress1 < Globals.values.waitThreshold)
+                                        if (waited < Globals.values.waitThreshold)
                                             break;
 
                                         retry++;
@@ -1521,7 +1520,7 @@ namespace RunWatch {
                                 _ackSize = writeProcSize + 9;
                                 _ackValue = new byte[_ackSize];
                                 _ackValue[0] = 0xA1;
-                                Buffer.BlockCopy(BitConverter.GetBytes(address+(j-fPtr2)), 0, _ackValue, 1, 4);
+                                Buffer.BlockCopy(BitConverter.GetBytes(address+(j-dataPtr)), 0, _ackValue, 1, 4);
                                 Buffer.BlockCopy(BitConverter.GetBytes(writeProcSize), 0, _ackValue, 5, 4);
                                 Buffer.BlockCopy(bin, j, _ackValue, 9, writeProcSize);
                                 int retry = 0;
@@ -1531,15 +1530,15 @@ namespace RunWatch {
                                     setCommandLock();
                                     if (connection.writeData(_ackValue, 0, _ackValue.Length, 0) == 1)
                                     {
-                                        int progress1 = 0;
+                                        int waited = 0;
                                         while (checkCommandLock())
                                         {
-                                            progress1 += queryInterval;
+                                            waited += queryInterval;
                                             Thread.Sleep(queryInterval);
-                                            if (progress1 >= Globals.values.waitThreshold)
+                                            if (waited >= Globals.values.waitThreshold)
                                                 break;
                                         }
-                                        if (progress1 < Globals.values.waitThreshold)
+                                        if (waited < Globals.values.waitThreshold)
                                             break;
 
                                         retry++;
@@ -1884,8 +1883,7 @@ namespace RunWatch {
                 _receiveBuff = concatBuffer(_receiveBuff, data);
                 if (_receiveBuff != null && _receiveBuff.Length == ackSize)
                 {
-                    byte[] ptrAck = _ackValue;
-                    if (_receiveBuff != null && _receiveBuff.SequenceEqual(ptrAck))
+                    if (_receiveBuff != null && _receiveBuff.SequenceEqual(_ackValue))
                     {
                         _receiveBuff = new byte[0];
                         connection.BaudRate = 460800;
@@ -1974,18 +1972,17 @@ namespace RunWatch {
                 _receiveBuff = concatBuffer(_receiveBuff, data);
                 if (_receiveBuff != null && _receiveBuff.Length == ackSize)
                 {
-                    byte[] ptrAck = _ackValue;
                     byte[] bytesRec = new byte[9];
                     byte[] crcRec = new byte[ackSize-9];
                     Buffer.BlockCopy(_receiveBuff, 0, bytesRec, 0, 9);
                     Buffer.BlockCopy(_receiveBuff, 9, crcRec, 0, ackSize-9);
 
-                    if (bytesRec.SequenceEqual(ptrAck))
+                    if (bytesRec.SequenceEqual(_ackValue))
                     {
-                        _dryRunCheck1 = 0;
+                        _dryRunSum = 0;
                         for(int i=0;i<crcRec.Length;i++)
                         {
-                            _dryRunCheck1 = _dryRunCheck1 + crcRec[i];
+                            _dryRunSum = _dryRunSum + crcRec[i];
                         }
                         _receiveBuff = new byte[0];
                         connection.BaudRate = 460800;
@@ -2024,7 +2021,6 @@ namespace RunWatch {
         public void DryRunCheckState(byte[] data, bool error)
         {
             int ackSize = 9;
-            byte[] ptrAck = _ackValue;
             if (!error)
             {
                 _receiveBuff = concatBuffer(_receiveBuff, data);
@@ -2034,9 +2030,9 @@ namespace RunWatch {
                     byte[] crcRec = new byte[4];
                     Buffer.BlockCopy(_receiveBuff, 0, bytesRec, 0, 5);
                     Buffer.BlockCopy(_receiveBuff, 5, crcRec, 0, 4);
-                    if (bytesRec != null && bytesRec.SequenceEqual(ptrAck))
+                    if (bytesRec != null && bytesRec.SequenceEqual(_ackValue))
                     {
-                        _dryRunCheck2 = BitConverter.ToUInt32(crcRec, 0);
+                        _dryRunChecksum = BitConverter.ToUInt32(crcRec, 0);
                         _receiveBuff = new byte[0];
                         connection.BaudRate = 460800;
                         connection.setDataReceiver(DryRunState);
@@ -2122,20 +2118,19 @@ namespace RunWatch {
                 _receiveBuff = concatBuffer(_receiveBuff, data);
                 if (_receiveBuff != null && _receiveBuff.Length == ackSize)
                 {
-                    byte[] ptrAck = _ackValue;
                     byte[] bytesRec = new byte[9];
                     byte[] dataRec = new byte[ackSize-9];
                     Buffer.BlockCopy(_receiveBuff, 0, bytesRec, 0, 9);
                     Buffer.BlockCopy(_receiveBuff, 9, dataRec, 0, ackSize-9);
-                    if (bytesRec.SequenceEqual(ptrAck))
+                    if (bytesRec.SequenceEqual(_ackValue))
                     {
                         UIController.getUIs().msgFormUI.progressBar1.Value += ackSize-9;
                         Globals.functions.AppendAllBytes(Globals.values.OUPUT_FILE, dataRec);
-                        int progressF = (int)(((double)(UIController.getUIs().msgFormUI.progressBar1.Value - UIController.getUIs().msgFormUI.progressBar1.Minimum) / (double)(UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum)) * 100);
-                        if (progressF == 100)
+                        int percent = (int)(((double)(UIController.getUIs().msgFormUI.progressBar1.Value - UIController.getUIs().msgFormUI.progressBar1.Minimum) / (double)(UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum)) * 100);
+                        if (percent == 100)
                             UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("LoadDone"), ((UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum) / 1024));
                         else
-                            UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("LoadPercent"), progressF.ToString());
+                            UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("LoadPercent"), percent.ToString());
                         _receiveBuff = new byte[0];
                         connection.BaudRate = 460800;
                         connection.setDataReceiver(DownloadProcessState);
@@ -2178,8 +2173,7 @@ namespace RunWatch {
                 _receiveBuff = concatBuffer(_receiveBuff, data);
                 if (_receiveBuff != null && _receiveBuff.Length == ackSize)
                 {
-                    byte[] ptrAck = _ackValue;
-                    if (_receiveBuff != null && _receiveBuff.SequenceEqual(ptrAck))
+                    if (_receiveBuff != null && _receiveBuff.SequenceEqual(_ackValue))
                     {
                         _receiveBuff = new byte[0];
                         connection.BaudRate = 460800;
@@ -2223,15 +2217,14 @@ namespace RunWatch {
                 _receiveBuff = concatBuffer(_receiveBuff, data);
                 if (_receiveBuff != null && _receiveBuff.Length == ackSize)
                 {
-                    byte[] ptrAck = _ackValue;
-                    if (_receiveBuff != null && _receiveBuff.SequenceEqual(ptrAck))
+                    if (_receiveBuff != null && _receiveBuff.SequenceEqual(_ackValue))
                     {
                         UIController.getUIs().msgFormUI.progressBar1.Value += ackSize-9;
-                        int progressF = (int)(((double)(UIController.getUIs().msgFormUI.progressBar1.Value - UIController.getUIs().msgFormUI.progressBar1.Minimum) / (double)(UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum)) * 100);
-                        if (progressF == 100)
+                        int percent = (int)(((double)(UIController.getUIs().msgFormUI.progressBar1.Value - UIController.getUIs().msgFormUI.progressBar1.Minimum) / (double)(UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum)) * 100);
+                        if (percent == 100)
                             UIController.getUIs().msgFormUI.syncLab.Text = L10n.getL10nStr("UpdateFwDone");
                         else
-                            UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("UpdatePercent"), progressF.ToString());
+                            UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("UpdatePercent"), percent.ToString());
                         
                         _receiveBuff = new byte[0];
                         connection.BaudRate = 460800;
