@@ -774,7 +774,7 @@ namespace RunWatch {
                     procSize = Globals.values.procSize;
                     _ackSize = procSize + 9;
                     _ackValue = new byte[_ackSize];
-                    _ackValue[0] = 0xA1;
+                    _ackValue[0] = (byte)Globals.GlobalValue.Cmd.BOOT_ROM_WRITE_CMD;
                     Buffer.BlockCopy(BitConverter.GetBytes(byteIndex - 0x410), 0, _ackValue, 1, 2);
                     byte[] cs = {0x00, 0x20, 0x80, 0x00, 0x00, 0x00};
                     Buffer.BlockCopy(cs, 0, _ackValue, 3, 6);
@@ -831,7 +831,7 @@ namespace RunWatch {
                     procSize = RunWatch.Properties.Resources.DlDa.Length - byteIndex;
                     _ackSize = procSize + 9;
                     _ackValue = new byte[_ackSize];
-                    _ackValue[0] = 0xA1;
+                    _ackValue[0] = (byte)Globals.GlobalValue.Cmd.BOOT_ROM_WRITE_CMD;
                     Buffer.BlockCopy(BitConverter.GetBytes(byteIndex - 0x410), 0, _ackValue, 1, 2);
                     byte[] cs = {0x00, 0x20, 0x80, 0x00, 0x00, 0x00};
                     Buffer.BlockCopy(cs, 0, _ackValue, 3, 6);
@@ -1046,7 +1046,7 @@ namespace RunWatch {
                 {
                     _ackSize = procSize + 9;
                     _ackValue = new byte[9];
-                    _ackValue[0] = 0xA5;
+                    _ackValue[0] = (byte)Globals.GlobalValue.Cmd.BOOT_ROM_READ_CMD;
                     Buffer.BlockCopy(BitConverter.GetBytes(address), 0, _ackValue, 1, 4);
                     Buffer.BlockCopy(BitConverter.GetBytes(procSize), 0, _ackValue, 5, 4);
                     connection.setDataReceiver(DryRunState);
@@ -1101,7 +1101,7 @@ namespace RunWatch {
                     }
 
                     _ackValue = new byte[5];
-                    _ackValue[0] = 0xA4;
+                    _ackValue[0] = (byte)Globals.GlobalValue.Cmd.BOOT_ROM_CHECKSUM_CMD;
                     Buffer.BlockCopy(BitConverter.GetBytes(address), 0, _ackValue, 1, 4);
                     byte[] cmd = new byte[9];
                     Buffer.BlockCopy(_ackValue, 0, cmd, 0, 5);
@@ -1227,7 +1227,7 @@ namespace RunWatch {
                 {
                     _ackSize = 32 + 9 + 48 + 16; // 105 bytes
                     _ackValue = new byte[_ackSize];
-                    _ackValue[0] = 0xA1;
+                    _ackValue[0] = (byte)Globals.GlobalValue.Cmd.BOOT_ROM_WRITE_CMD;
                     Buffer.BlockCopy(BitConverter.GetBytes(0x7000), 0, _ackValue, 1, 4);
                     Buffer.BlockCopy(BitConverter.GetBytes(0x60), 0, _ackValue, 5, 4);
                     _ackValue[9] = 0x57;
@@ -1296,7 +1296,7 @@ namespace RunWatch {
                     procSize = Globals.values.pageSize;
                     _ackSize = procSize + 9;
                     _ackValue = new byte[9];
-                    _ackValue[0] = 0xA5;
+                    _ackValue[0] = (byte)Globals.GlobalValue.Cmd.BOOT_ROM_READ_CMD;
                     Buffer.BlockCopy(BitConverter.GetBytes(byteIndex), 0, _ackValue, 1, 4);
                     Buffer.BlockCopy(BitConverter.GetBytes(procSize), 0, _ackValue, 5, 4);
                     int retry = 0;
@@ -1349,7 +1349,7 @@ namespace RunWatch {
                     procSize = Globals.values.FLASH_MEMORY_SIZE - byteIndex;
                     _ackSize = procSize + 9;
                     _ackValue = new byte[9];
-                    _ackValue[0] = 0xA5;
+                    _ackValue[0] = (byte)Globals.GlobalValue.Cmd.BOOT_ROM_READ_CMD;
                     Buffer.BlockCopy(BitConverter.GetBytes(byteIndex), 0, _ackValue, 1, 4);
                     Buffer.BlockCopy(BitConverter.GetBytes(procSize), 0, _ackValue, 5, 4);
                     int retry = 0;
@@ -1469,7 +1469,7 @@ namespace RunWatch {
                                 writeProcSize = Globals.values.writeProcSize;
                                 _ackSize = writeProcSize + 9;
                                 _ackValue = new byte[_ackSize];
-                                _ackValue[0] = 0xA1;
+                                _ackValue[0] = (byte)Globals.GlobalValue.Cmd.BOOT_ROM_WRITE_CMD;
                                 Buffer.BlockCopy(BitConverter.GetBytes(address+(j-dataPtr)), 0, _ackValue, 1, 4);
                                 Buffer.BlockCopy(BitConverter.GetBytes(writeProcSize), 0, _ackValue, 5, 4);
                                 Buffer.BlockCopy(bin, j, _ackValue, 9, writeProcSize);
@@ -1519,7 +1519,7 @@ namespace RunWatch {
                                 writeProcSize = length-j;
                                 _ackSize = writeProcSize + 9;
                                 _ackValue = new byte[_ackSize];
-                                _ackValue[0] = 0xA1;
+                                _ackValue[0] = (byte)Globals.GlobalValue.Cmd.BOOT_ROM_WRITE_CMD;
                                 Buffer.BlockCopy(BitConverter.GetBytes(address+(j-dataPtr)), 0, _ackValue, 1, 4);
                                 Buffer.BlockCopy(BitConverter.GetBytes(writeProcSize), 0, _ackValue, 5, 4);
                                 Buffer.BlockCopy(bin, j, _ackValue, 9, writeProcSize);
