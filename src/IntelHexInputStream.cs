@@ -62,13 +62,13 @@ namespace RunWatch
                 // CRC.
                 crc = ((crc << 8) & 0xFFFF) | ((crc >> 8) & 0xFF);
                 crc &= 0xFFFF;
-                crc ^= (int)(pData[i] & 0xFF);
+                crc ^= (pData[i] & 0xFF);
                 crc &= 0xFFFF;
-                crc ^= ((int)((crc & 0xFF) >> 4) & 0x0F);
+                crc ^= (((crc & 0xFF) >> 4) & 0x0F);
 				crc &= 0xFFFF;
-                crc ^= (((((int)(crc << 8)) & 0xFFFF) << 4) & 0xFFFF);
+                crc ^= ((((crc << 8) & 0xFFFF) << 4) & 0xFFFF);
                 crc &= 0xFFFF;
-                crc ^= ((((int)((crc & 0xFF) << 4)) << 1) & 0xFFFF);
+                crc ^= ((((crc & 0xFF) << 4) << 1) & 0xFFFF);
 				crc &= 0xFFFF;
             }
             return crc;
@@ -182,9 +182,9 @@ namespace RunWatch
     		
             int dataLength = 0;
 
-    		int commaFound = 0;
+    		int colonFound = 0;
     		
-			int lineLength = 0;
+			int dataByte = 0;
 			
 			int checksumCalculated = 0;
 			int checksum = 0;
@@ -198,13 +198,13 @@ namespace RunWatch
 			    {
         			// Line breaks between records are skipped. At end of file ReadByte gives -1,
         			// which fails the colon check, so a file without an end record throws.
-        			commaFound = _appImageBinFileStream.ReadByte();
+        			colonFound = _appImageBinFileStream.ReadByte();
         			_pos++;
-    		    } while (commaFound == 0x0A || commaFound == 0x0D);
+    		    } while (colonFound == 0x0A || colonFound == 0x0D);
         			
         	    checksumCalculated = 0;
 				
-        		_checkComma(commaFound);
+        		_checkColon(colonFound);
         		
         		dataLength = _getByteFrom2AsciiChar();
         		if (dataLength > LINE_LENGTH) {
@@ -215,11 +215,11 @@ namespace RunWatch
         		
         		// These two bytes are the record's address field. They count toward the checksum,
         		// but the address is not used.
-        		var recordType1 = _getByteFrom2AsciiChar();
-        		checksumCalculated += recordType1;
+        		var addressHigh = _getByteFrom2AsciiChar();
+        		checksumCalculated += addressHigh;
         		
-        		var recordType2 = _getByteFrom2AsciiChar();
-        		checksumCalculated += recordType2;
+        		var addressLow = _getByteFrom2AsciiChar();
+        		checksumCalculated += addressLow;
         		_pos += 4;
         		
         		recordType = _getByteFrom2AsciiChar();
@@ -257,12 +257,12 @@ namespace RunWatch
     		
     		for (var i = 0; i < _localBuf.Length && i < dataLength; i++)
     		{
-    			lineLength = _getByteFrom2AsciiChar();
+    			dataByte = _getByteFrom2AsciiChar();
     			_pos += 2;
     			
-    			_localBuf[i] = (byte)lineLength;
+    			_localBuf[i] = (byte)dataByte;
     			
-    			checksumCalculated += lineLength;
+    			checksumCalculated += dataByte;
     		}
     		
     		// The record checksum is the two's complement of the byte sum: a sum ending in 0xA3
@@ -285,9 +285,9 @@ namespace RunWatch
     		return dataLength;
     	}
 
-		private void _checkComma (int comma) 
+		private void _checkColon (int colon) 
 		{
-		    if(comma != 0x3A) 
+		    if(colon != 0x3A) 
 		    {
 		        throw new IntelHexFileValidationException("Not a HEX file");
 		    }
