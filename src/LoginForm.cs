@@ -132,11 +132,11 @@ namespace RunWatch
 
             // language
             string lan = "zh-tw";
-            string rini = ini.IniReadValue("user", "language");
-            string inisocial = ini.IniReadValue("user", "china");
+            string iniLanguage = ini.IniReadValue("user", "language");
+            string iniChina = ini.IniReadValue("user", "china");
             
             // is china
-            if (inisocial == "true")
+            if (iniChina == "true")
                 Globals.values.isChinaVersion = true;
             else
             {
@@ -145,9 +145,9 @@ namespace RunWatch
             }
             
 
-            if (rini == "")
+            if (iniLanguage == "")
             {
-                lan = rini;
+                lan = iniLanguage;
                 L10n.CurrentLang = lan;
                 L10n.SetResources();
                 if (processes.Length > 1)
@@ -168,7 +168,7 @@ namespace RunWatch
             }
             else
             {
-                lan = rini;
+                lan = iniLanguage;
             }
             
             L10n.CurrentLang = lan;
@@ -344,9 +344,7 @@ namespace RunWatch
                     //如果登入成功，就把帳號和密碼寫到檔案儲存 
                     ini.IniWriteValue("user", "468512", EncDec.Encrypt(account, Globals.values.uniqueKey));
 
-                    string pwdText = pwdTxt.Text;
-                    string xm2 = EncDec.Encrypt(pwdText, Globals.values.uniqueKey).ToString();
-                    RegTable.SetRegistData("Application Code", xm2);
+                    RegTable.SetRegistData("Application Code", EncDec.Encrypt(pwdTxt.Text, Globals.values.uniqueKey));
 
                     clearSocialNetworkInfo();
                 }
@@ -406,7 +404,7 @@ namespace RunWatch
         //**************************************************************************************
         public void LoginForm_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if (e.KeyChar == (char)13)
+            if (e.KeyChar == (char)Keys.Enter)
             {
                 loginBtn.PerformClick();
             }
