@@ -267,8 +267,8 @@ namespace RunWatch
             // no update is offered.
             if (vd.number != Globals.values.APP_VERSION && vd.url != "")
             {
-                DialogResult validateResult = (DialogResult)Invoke(new Func<DialogResult>(() => MessageBox.Show(this, string.Format(L10n.getL10nStr("NewVerMsg"), vd.number), L10n.getL10nStr("NewVerTitle"), MessageBoxButtons.YesNo)));
-                if (validateResult == DialogResult.Yes)
+                DialogResult answer = (DialogResult)Invoke(new Func<DialogResult>(() => MessageBox.Show(this, string.Format(L10n.getL10nStr("NewVerMsg"), vd.number), L10n.getL10nStr("NewVerTitle"), MessageBoxButtons.YesNo)));
+                if (answer == DialogResult.Yes)
                 {
                     EvraVexAPI.gotoUrl(vd.changeLog);
                     // Device searching is paused and stopped before the download so the app is not

@@ -9,7 +9,7 @@ namespace RunWatch
         /// <summary>
         ///應用程式的主要進入點。
         /// </summary>
-        private static string appGuid2 = "15588519d-9536-4131-adef-8a48817e9899";
+        private static string appGuid = "15588519d-9536-4131-adef-8a48817e9899";
         /// <summary>
         /// STAThread is required for Windows Forms and the COM-based dialogs the app opens.
         /// </summary>
@@ -18,7 +18,7 @@ namespace RunWatch
         {
             // The named mutex is created but never acquired; the single-copy check is done by
             // process name in SelectDeviceForm.
-            using (Mutex mutex = new Mutex(false, "Global\\" + appGuid2))
+            using (Mutex mutex = new Mutex(false, "Global\\" + appGuid))
             {
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(UIController.getUIs()._selectDeviceForm);

@@ -61,8 +61,8 @@ namespace RunWatch
                 return;
             }
             DeviceController.getInstance().addCareDevice(name, care);
-            UIController.getUIs()._form1 = new CareMainForm1(care, name);
-            UIController.getUIs()._form1.Show();
+            UIController.getUIs()._careMainForm = new CareMainForm1(care, name);
+            UIController.getUIs()._careMainForm.Show();
             opened = true;
             Close();
         }

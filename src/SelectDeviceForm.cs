@@ -115,8 +115,8 @@ namespace RunWatch
             }
 
 
-            RunWatch.ChoiceDeviceDialog form2 = new RunWatch.ChoiceDeviceDialog();
-            form2.Show();
+            RunWatch.ChoiceDeviceDialog choiceDeviceDialog = new RunWatch.ChoiceDeviceDialog();
+            choiceDeviceDialog.Show();
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace RunWatch
         private PreferenceForm _preferenceForm = null;
         public LoggerForm _loggerForm =  new LoggerForm();
         public SearchDeviceDialog _searchDeviceDialog;
-        public CareMainForm1 _form1;
+        public CareMainForm1 _careMainForm;
 
         /// <summary>
         /// One lock per form makes the lazy creation in each property atomic. The methods that
