@@ -103,7 +103,7 @@ namespace RunWatch
             _t702WaitForPeerAckTimer = new System.Timers.Timer();
             // One-shot timer; each send restarts it, and an ack stops it.
             _t702WaitForPeerAckTimer.AutoReset = false;
-            _t702WaitForPeerAckTimer.Interval = (double)1000.0;
+            _t702WaitForPeerAckTimer.Interval = 1000;
             _t702WaitForPeerAckTimer.Elapsed += _t702WaitForPeerAckTimer_onExpiryGenericHandler;
             _n702 = 0;
             _ackedIndex = 0;

@@ -72,7 +72,7 @@ namespace RunWatch
             // The 255-char buffer includes the terminator, so longer values come back cut to 254
             // characters.
             StringBuilder temp = new StringBuilder(255);
-            int i = GetPrivateProfileString(Section, Key, "", temp, 255, this.path);
+            GetPrivateProfileString(Section, Key, "", temp, 255, this.path);
             return temp.ToString();
         }
 
