@@ -95,19 +95,19 @@ namespace RunWatch
                 }
                 else if (httpWebR.httpStatusCode == HttpStatusCode.BadRequest)
                 {
-                    MessageBox.Show(L10n.getL10nStr("Login400").ToString());
+                    MessageBox.Show(L10n.getL10nStr("Login400"));
                 }
                 Log.logger.error("HttpInfo [Url] : " + url + " [StatusCode] : " + httpWebR.httpStatusCode);
             }
             catch (System.TimeoutException)
             {
                 Log.logger.error("Connecting Timeout [Url] : " + url);
-                MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString(), L10n.getL10nStr("Warning").ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(L10n.getL10nStr("ServerTimeOut"), L10n.getL10nStr("Warning"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (Exception ex)
             {
                 Log.logger.error("Server Exception Fail [Url] : " + url + " [Exception] : " + ex.Message);
-                MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString());
+                MessageBox.Show(L10n.getL10nStr("ServerTimeOut"));
                 return false;
             }
             return false;
@@ -150,19 +150,19 @@ namespace RunWatch
                 }
                 else if (httpWebR.httpStatusCode == HttpStatusCode.BadRequest)
                 {
-                    MessageBox.Show(L10n.getL10nStr("Login400").ToString());
+                    MessageBox.Show(L10n.getL10nStr("Login400"));
                 }
                 Log.logger.error("HttpInfo [Url] : " + url + " [StatusCode] : " + httpWebR.httpStatusCode);
             }
             catch (System.TimeoutException)
             {
                 Log.logger.error("Connecting Timeout [Url] : " + url);
-                MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString(), L10n.getL10nStr("Warning").ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(L10n.getL10nStr("ServerTimeOut"), L10n.getL10nStr("Warning"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (Exception ex)
             {
                 Log.logger.error("Server Exception Fail [Url] : " + url + " [Exception] : " + ex.Message);
-                MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString());
+                MessageBox.Show(L10n.getL10nStr("ServerTimeOut"));
                 return false;
             }
             return false;
@@ -186,7 +186,7 @@ namespace RunWatch
                 }
                 catch (Exception ex)
                 {
-                    Log.logger.error("[Exception] Can't open iexplore.exeUse : " + ex.Message.ToString());
+                    Log.logger.error("[Exception] Can't open iexplore.exeUse : " + ex.Message);
                 }
             }
         }
@@ -296,7 +296,7 @@ namespace RunWatch
             }
             catch (Exception ex)
             {
-                Log.logger.error("Error occured when downloading firmware. " + ex.Message.ToString());
+                Log.logger.error("Error occured when downloading firmware. " + ex.Message);
             }
         }
        

@@ -92,12 +92,12 @@ namespace RunWatch
             }
             catch (UnauthorizedAccessException ex)
             {
-                Log.logger.error(ex.Message.ToString());
+                Log.logger.error(ex.Message);
                 isAdmin = false;
             }
             catch (Exception ex)
             {
-                Log.logger.error(ex.Message.ToString());
+                Log.logger.error(ex.Message);
                 isAdmin = false;
             }
             return isAdmin;
@@ -308,8 +308,8 @@ namespace RunWatch
         //**************************************************************************************
         private void loginBtn_Click(object sender, EventArgs e)
         {
-            string pwd = pwdTxt.Text.ToString();
-            string account = accountTxt.Text.ToString();
+            string pwd = pwdTxt.Text;
+            string account = accountTxt.Text;
             Cursor.Current = Cursors.WaitCursor;
             loginBtn.Enabled = false;
 

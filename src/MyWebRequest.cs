@@ -173,7 +173,7 @@ namespace RunWatch
             catch
             {
                 Log.logger.error(responseFromServer);
-                MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString());
+                MessageBox.Show(L10n.getL10nStr("ServerTimeOut"));
                 return "";
             }
         }
@@ -219,7 +219,7 @@ namespace RunWatch
             catch (System.TimeoutException)
             {
                 Log.logger.error("Server Timeout Fail");
-                MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString(), L10n.getL10nStr("Warning").ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(L10n.getL10nStr("ServerTimeOut"), L10n.getL10nStr("Warning"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (WebException we)
             {
@@ -231,7 +231,7 @@ namespace RunWatch
             catch
             {
 
-                MessageBox.Show(L10n.getL10nStr("ServerFail").ToString(), L10n.getL10nStr("Warning").ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(L10n.getL10nStr("ServerFail"), L10n.getL10nStr("Warning"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             return "";
         }
@@ -385,7 +385,7 @@ namespace RunWatch
             catch (System.TimeoutException)
             {
                 Globals.values.uploadSuccess = 0;
-                MessageBox.Show(L10n.getL10nStr("ServerTimeOut").ToString(), L10n.getL10nStr("Warning").ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(L10n.getL10nStr("ServerTimeOut"), L10n.getL10nStr("Warning"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (WebException ex)
             {
@@ -399,7 +399,7 @@ namespace RunWatch
             catch
             {
                 Globals.values.uploadSuccess = 0;
-                MessageBox.Show(L10n.getL10nStr("ServerFail").ToString(), L10n.getL10nStr("Warning").ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(L10n.getL10nStr("ServerFail"), L10n.getL10nStr("Warning"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
             {

@@ -303,7 +303,7 @@ namespace RunWatch
             catch (Exception ex)
             {
                 UIController.getUIs().showMessage(UIController.getUIs().preferenceFormUI, L10n.getL10nStr("CantFindDevice"), L10n.getL10nStr("ProductionName"));
-                Log.logger.error("[btnUpgrade] Cannot get devices" + ex.Message.ToString());
+                Log.logger.error("[btnUpgrade] Cannot get devices" + ex.Message);
             }
         }
 

@@ -146,7 +146,7 @@ namespace RunWatch
                 }
                 else
                 {
-                    MessageBox.Show(proc.StartInfo.FileName.ToString() + " not exist...");
+                    MessageBox.Show(proc.StartInfo.FileName + " not exist...");
                 }
 
                 if (ForceRecVer) ini.IniWriteValue("user", "UpdateDriver", Globals.values.driverVersion);

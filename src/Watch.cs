@@ -200,7 +200,7 @@ namespace RunWatch {
             int gId = Globals.values.profileData.gid;
             int timeZone = 20 - Math.Abs(Convert.ToInt32(_watchTimezone));
             string appVersion = Globals.values.APP_VERSION;
-            string fwVersion = _watchVersion.ToString();
+            string fwVersion = _watchVersion;
             string watchType = "0";
             if (_continueCheckFwVersion || manualUpgrade)
             {
@@ -637,7 +637,7 @@ namespace RunWatch {
                 unsetCommandLock();
                 jumpBack(); //unlock watch
                 unsetCommandLock();
-                Log.logger.info("[SyncData] Thread has already been aborted. Message: " + ex.Message.ToString());
+                Log.logger.info("[SyncData] Thread has already been aborted. Message: " + ex.Message);
             }
             finally
             {
@@ -680,7 +680,7 @@ namespace RunWatch {
             if (originWatchSeries != ""){
                 originWatchSeries = originWatchSeries.Substring(0,originWatchSeries.Length-4);
             }
-            RegTable.SetRegistData("LatestType", EncDec.Encrypt(_watchSeries+rnd.Next(1000,9999).ToString(),Globals.values.uniqueKey).ToString());
+            RegTable.SetRegistData("LatestType", EncDec.Encrypt(_watchSeries+rnd.Next(1000,9999).ToString(),Globals.values.uniqueKey));
             while (i < Globals.values.upgradeRetryThreshold)
             {
                 try
@@ -710,7 +710,7 @@ namespace RunWatch {
                         if(_watchSeries == originWatchSeries || originWatchSeries == ""){
                             RegTable.SetRegistData("LatestType", "");
                         }else{
-                            RegTable.SetRegistData("LatestType", EncDec.Encrypt(originWatchSeries+rnd.Next(1000,9999).ToString(),Globals.values.uniqueKey).ToString());
+                            RegTable.SetRegistData("LatestType", EncDec.Encrypt(originWatchSeries+rnd.Next(1000,9999).ToString(),Globals.values.uniqueKey));
                         }
                         UIController.getUIs().msgFormUI.btnBack.Visible = true;
                         UIController.getUIs().msgFormUI.progressBar1.Visible = false;
@@ -737,7 +737,7 @@ namespace RunWatch {
                     jumpBack(); //unlock watch
                     _upgradeFail = false;
                     unsetCommandLock();
-                    Log.logger.info("[UpgradeFirmware] Thread has already been aborted. Message: " + ex.Message.ToString());
+                    Log.logger.info("[UpgradeFirmware] Thread has already been aborted. Message: " + ex.Message);
                     break;
                 }
                 finally
@@ -1637,7 +1637,7 @@ namespace RunWatch {
                     {
                         int subFrom = res.IndexOf("PTSI510");
                         if(subFrom >= 0){
-                            res = res.Substring(subFrom, res.Length - subFrom).ToString();
+                            res = res.Substring(subFrom, res.Length - subFrom);
                             string[] resArray = res.Split(',');
                             if (resArray.Length > 6)
                             {
@@ -1718,7 +1718,7 @@ namespace RunWatch {
                     {
                         int subFrom = res.IndexOf("PTSI1600,8");
                         if(subFrom >= 0){
-                            res = res.Substring(subFrom, res.Length - subFrom).ToString();
+                            res = res.Substring(subFrom, res.Length - subFrom);
                             string[] resArray = res.Split(',');
                             if (resArray.Length > 3)
                             {
@@ -1734,7 +1734,7 @@ namespace RunWatch {
                                 }
                                 catch (Exception e)
                                 {
-                                    Log.logger.error("[Memory] Error message: " + e.Message.ToString());
+                                    Log.logger.error("[Memory] Error message: " + e.Message);
                                 }
                             }
                             else
