@@ -149,11 +149,11 @@ namespace RunWatch
                 SysMessage uartInd = new SysMessage();
                 uartInd.destModID = SysModsEnum.MOD_ID_INVALID;
 
-                SysModUart.EventArgsUartDataInd x = new SysModUart.EventArgsUartDataInd();
-                x.rxBytes = new byte[_ACK_PATTERN.Length];
-                Buffer.BlockCopy(_ACK_PATTERN, 0, x.rxBytes, 0, _ACK_PATTERN.Length);
+                SysModUart.EventArgsUartDataInd fakeAck = new SysModUart.EventArgsUartDataInd();
+                fakeAck.rxBytes = new byte[_ACK_PATTERN.Length];
+                Buffer.BlockCopy(_ACK_PATTERN, 0, fakeAck.rxBytes, 0, _ACK_PATTERN.Length);
 
-                uartInd.messageArgs = x;
+                uartInd.messageArgs = fakeAck;
                 handleUartInd(this, uartInd);
             }
         }
