@@ -1973,16 +1973,16 @@ namespace RunWatch {
                 if (_receiveBuff != null && _receiveBuff.Length == ackSize)
                 {
                     byte[] bytesRec = new byte[9];
-                    byte[] crcRec = new byte[ackSize-9];
+                    byte[] dataRec = new byte[ackSize-9];
                     Buffer.BlockCopy(_receiveBuff, 0, bytesRec, 0, 9);
-                    Buffer.BlockCopy(_receiveBuff, 9, crcRec, 0, ackSize-9);
+                    Buffer.BlockCopy(_receiveBuff, 9, dataRec, 0, ackSize-9);
 
                     if (bytesRec.SequenceEqual(_ackValue))
                     {
                         _dryRunSum = 0;
-                        for(int i=0;i<crcRec.Length;i++)
+                        for(int i=0;i<dataRec.Length;i++)
                         {
-                            _dryRunSum = _dryRunSum + crcRec[i];
+                            _dryRunSum = _dryRunSum + dataRec[i];
                         }
                         _receiveBuff = new byte[0];
                         connection.BaudRate = 460800;
