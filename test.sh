@@ -16,13 +16,15 @@ export LD_PRELOAD=$PWD/libptyshim.so
 # Each run's summary line counts, not its exit code: Mono may still fail while the process ends
 # after its tests (a GDI+ error from a finalizer), or hang there on a thread the code left
 # waiting (ended after 15 minutes), and a run that printed no summary counts as failed below.
+# A run's process that dies leaves the stand-ins it started holding the output: they end with it.
+stubs=$(cd ../../../../stubs && pwd -P)
 runs=0
 run() {
     runs=$((runs + 1))
     # A home of its own each, as a first start on its machine: no account stays in Mono's registry.
     export HOME=$(mktemp -d)
     export RUNWATCH_OPENED=$HOME/opened.txt
-    xvfb-run -a timeout 900 mono "$runner" Tests.dll -noshadow -appdomains denied "$@" | tee -a /tmp/runwatch-tests.log || true
+    { xvfb-run -a timeout 900 mono "$runner" Tests.dll -noshadow -appdomains denied "$@"; pkill -f "$stubs/"; } | tee -a /tmp/runwatch-tests.log || true
 }
 : > /tmp/runwatch-tests.log
 run -class RunWatch.Tests.RulesTests -class RunWatch.Tests.CareRulesTests -class RunWatch.Tests.StartTests -class RunWatch.Tests.AccountTests
