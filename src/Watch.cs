@@ -2124,13 +2124,17 @@ namespace RunWatch {
                     Buffer.BlockCopy(_receiveBuff, 9, dataRec, 0, ackSize-9);
                     if (bytesRec.SequenceEqual(_ackValue))
                     {
-                        UIController.getUIs().msgFormUI.progressBar1.Value += ackSize-9;
                         Globals.functions.AppendAllBytes(Globals.values.OUPUT_FILE, dataRec);
-                        int percent = (int)(((double)(UIController.getUIs().msgFormUI.progressBar1.Value - UIController.getUIs().msgFormUI.progressBar1.Minimum) / (double)(UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum)) * 100);
-                        if (percent == 100)
-                            UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("LoadDone"), ((UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum) / 1024));
-                        else
-                            UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("LoadPercent"), percent.ToString());
+                        // The status window is changed on its own thread (see UpgradeProcessState).
+                        UIController.getUIs().msgFormUI.Invoke(new Action(() =>
+                        {
+                            UIController.getUIs().msgFormUI.progressBar1.Value += ackSize-9;
+                            int percent = (int)(((double)(UIController.getUIs().msgFormUI.progressBar1.Value - UIController.getUIs().msgFormUI.progressBar1.Minimum) / (double)(UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum)) * 100);
+                            if (percent == 100)
+                                UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("LoadDone"), ((UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum) / 1024));
+                            else
+                                UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("LoadPercent"), percent.ToString());
+                        }));
                         _receiveBuff = new byte[0];
                         connection.BaudRate = 460800;
                         connection.setDataReceiver(DownloadProcessState);
@@ -2219,12 +2223,19 @@ namespace RunWatch {
                 {
                     if (_receiveBuff != null && _receiveBuff.SequenceEqual(_ackValue))
                     {
-                        UIController.getUIs().msgFormUI.progressBar1.Value += ackSize-9;
-                        int percent = (int)(((double)(UIController.getUIs().msgFormUI.progressBar1.Value - UIController.getUIs().msgFormUI.progressBar1.Minimum) / (double)(UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum)) * 100);
-                        if (percent == 100)
-                            UIController.getUIs().msgFormUI.syncLab.Text = L10n.getL10nStr("UpdateFwDone");
-                        else
-                            UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("UpdatePercent"), percent.ToString());
+                        // The bar and the text change on the window's own thread. Under Mono a
+                        // change from this reader thread can meet the window's paint of that
+                        // control: the paint fails (a GDI+ error), Mono closes every form on it,
+                        // and the next message that the window owns cannot be shown.
+                        UIController.getUIs().msgFormUI.Invoke(new Action(() =>
+                        {
+                            UIController.getUIs().msgFormUI.progressBar1.Value += ackSize-9;
+                            int percent = (int)(((double)(UIController.getUIs().msgFormUI.progressBar1.Value - UIController.getUIs().msgFormUI.progressBar1.Minimum) / (double)(UIController.getUIs().msgFormUI.progressBar1.Maximum - UIController.getUIs().msgFormUI.progressBar1.Minimum)) * 100);
+                            if (percent == 100)
+                                UIController.getUIs().msgFormUI.syncLab.Text = L10n.getL10nStr("UpdateFwDone");
+                            else
+                                UIController.getUIs().msgFormUI.syncLab.Text = String.Format(L10n.getL10nStr("UpdatePercent"), percent.ToString());
+                        }));
                         
                         _receiveBuff = new byte[0];
                         connection.BaudRate = 460800;
